@@ -1,0 +1,12 @@
+namespace PRINEVO.File.ISO
+{
+  /// <summary>
+  /// Audio sample group description
+  /// </summary>
+  public abstract class AudioSampleGroupEntry : SampleGroupDescriptionEntry
+  {
+    protected AudioSampleGroupEntry()
+    {
+    }
+  }
+}

@@ -1,0 +1,7 @@
+namespace PRINEVO.File.ISO
+{
+    internal enum ExtensionType : uint
+    {
+        FDItem = 0x6664656C,
+    }
+}

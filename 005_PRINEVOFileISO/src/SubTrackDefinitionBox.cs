@@ -1,0 +1,31 @@
+using PRINEVO.Common;
+
+namespace PRINEVO.File.ISO
+{
+    internal class SubTrackDefinitionBox : ContainerBox
+    {
+        public SubTrackDefinitionBox()
+        {
+            BoxType = BoxType.SubTrackDefinition;
+        }
+
+        public override bool Decode(EndianBinaryReader reader)
+        {
+            if (!headerFinished)
+            {
+                if (base.Decode(reader))
+                {
+                    headerFinished = true;
+                }
+                else
+                {
+                    return false;
+                }
+            }
+
+            var boxEnd = reader.Position - headerSize + Size;
+
+            return ReadSubboxes(reader, boxEnd);
+        }
+    }
+}

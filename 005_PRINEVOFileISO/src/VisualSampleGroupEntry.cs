@@ -1,0 +1,12 @@
+namespace PRINEVO.File.ISO
+{
+  /// <summary>
+  /// Visual sample group description
+  /// </summary>
+  public abstract class VisualSampleGroupEntry : SampleGroupDescriptionEntry
+  {
+    protected VisualSampleGroupEntry()
+    {
+    }
+  }
+}

@@ -1,0 +1,11 @@
+namespace PRINEVO.Network
+{
+    public enum ClientType
+    {
+        Unspecified = 0,
+        RtmpClient,
+        WebRtcClient,
+        RtmpPublisher,
+        FileWriter,
+    }
+}

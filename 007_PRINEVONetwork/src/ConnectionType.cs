@@ -1,0 +1,9 @@
+namespace PRINEVO.Network
+{
+    public enum ConnectionType
+    {
+        Undetermined = 0,
+        Publisher,
+        Client,
+    }
+}
