@@ -39,6 +39,10 @@ namespace pelroVo.Basics
                     }
 
                     mHttpClient = HttpClientFactory.Create(handler);
+                    // Setting PELROVO_API_BASE_URL points the client at another backend (unset: the constants below)
+                    string tBase_Url = Environment.GetEnvironmentVariable("PELROVO_API_BASE_URL");
+                    if (!string.IsNullOrEmpty(tBase_Url))
+                        mHttpClient.BaseAddress = new Uri(tBase_Url);
                     mInit = true;
                 }
 

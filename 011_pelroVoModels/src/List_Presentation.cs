@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Windows.Media.Imaging;
 using pelroVo.Basics;
 using pelroVo.Translation;
 
@@ -46,7 +45,7 @@ namespace pelroVo.Models
 
         private string mSpeaker_Id;
 
-        private BitmapImage mSpeaker_Avatar;
+        private object mSpeaker_Avatar;
 
         private int mSelected_Record_Index = -1;
         private int mSelected_Record_Id = 0;
@@ -91,7 +90,7 @@ namespace pelroVo.Models
 
         public string speaker_Id => mSpeaker_Id;
 
-        public BitmapImage speaker_Avatar
+        public object speaker_Avatar
         {
             get => mSpeaker_Avatar;
             set

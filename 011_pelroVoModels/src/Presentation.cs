@@ -11,7 +11,7 @@ namespace pelroVo.Models
         public event PropertyChangedEventHandler PropertyChanged;
 
         [JsonProperty("ppt")]
-        public IList<object> ppt { get; set; }
+        public IList<dynamic> ppt { get; set; }
 
         [JsonProperty("room_streaming")]
         public Streaming_Info room_Streaming { get; set; }
