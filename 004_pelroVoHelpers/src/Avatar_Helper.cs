@@ -84,7 +84,6 @@ namespace pelroVo.Helpers
             if (pSpeaker_Mode == 1)
             {
                 httpResponseMessage = REST_Helper.Post_Message(
-                typeof(REST_Helper),
                 $"presentation/asspeaker/" + pPresentationId + "/getS3FileToken",
                 objectToPost,
                 pJSON_Web_Token);
@@ -92,7 +91,6 @@ namespace pelroVo.Helpers
             else
             {
                 httpResponseMessage = REST_Helper.Post_Message(
-                typeof(REST_Helper),
                 $"presentation/" + pPresentationId + "/getS3FileToken",
                 objectToPost,
                 pJSON_Web_Token);

@@ -61,7 +61,9 @@ namespace pelroVo.Helpers
                         OnUploadProgress(pPresentationId, pRecord_Id, pStep_Video, (int)(((e.BytesTransferred * 1.0) / e.TotalBytes) * 100));
                 };
 
-                httpClient.BaseAddress = new Uri("https://api.sproutvideo.com/");
+                // Setting PELROVO_VIDEO_HOST_URL points the upload at another video host (unset: the address below)
+                string tVideo_Host = Environment.GetEnvironmentVariable("PELROVO_VIDEO_HOST_URL");
+                httpClient.BaseAddress = new Uri(string.IsNullOrEmpty(tVideo_Host) ? "https://api.sproutvideo.com/" : tVideo_Host);
                 httpClient.DefaultRequestHeaders.Clear();
                 Thread.Sleep(1500);
 
