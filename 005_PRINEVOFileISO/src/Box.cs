@@ -55,7 +55,7 @@ namespace PRINEVO.File.ISO
         /// <summary>
         /// Total size of the box including header
         /// </summary>
-		public UInt64 Size
+		public long Size
 		{
 			get
 			{
@@ -64,11 +64,11 @@ namespace PRINEVO.File.ISO
                     size = EstimatedSize;		// size is variable
 					sizeInitialized = true;
 				}
-				return size;
+				return (long)size;
 			}
 			set
 			{
-				size = value;
+				size = (ulong)value;
 				sizeInitialized = true;
 			}
 		}
@@ -641,7 +641,7 @@ namespace PRINEVO.File.ISO
             } while (box == null);
 
             #region Box size store
-            box.Size = boxSize;
+            box.Size = (long)boxSize;
             box.FilePosition = boxFilePosition;
             box.Parameters = parameters;
             box.headerSize = reader.Position - boxStartPosition;

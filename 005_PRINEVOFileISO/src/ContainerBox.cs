@@ -46,7 +46,7 @@ namespace PRINEVO.File.ISO
                 ulong size = base.EstimatedSize;
                 foreach (var box in Subboxes)
                 {
-                    size += box.Size;
+                    size += (ulong)box.Size;
                 }
                 return size;
             }
@@ -58,7 +58,7 @@ namespace PRINEVO.File.ISO
             foreach (var box in Subboxes)
             {
                 box.UpdateSize();
-                size += box.Size;
+                size += (ulong)box.Size;
             }
             sizeInitialized = true;
         }

@@ -29,7 +29,7 @@ namespace PRINEVO.File.ISO
             {
                 ulong estimatedSize = base.EstimatedSize;
                 foreach (var subbox in Subboxes)
-                    estimatedSize += subbox.Size;
+                    estimatedSize += (ulong)subbox.Size;
                 return estimatedSize;
             }
         }
@@ -40,7 +40,7 @@ namespace PRINEVO.File.ISO
             foreach (var subbox in Subboxes)
             {
                 subbox.UpdateSize();
-                size += subbox.Size;
+                size += (ulong)subbox.Size;
             }
             sizeInitialized = true;
         }

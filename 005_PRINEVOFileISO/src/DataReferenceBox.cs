@@ -47,7 +47,7 @@ namespace PRINEVO.File.ISO
                 ulong size = base.EstimatedSize + 4 /* ent_count*/;
                 foreach (var e in DataEntryBoxes)
                 {
-                    size += e.Size;
+                    size += (ulong)e.Size;
                 }
                 return size;
             }

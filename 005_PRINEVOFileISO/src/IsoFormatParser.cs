@@ -5,8 +5,6 @@ using PRINEVO.Media;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using PRINEVO.File.ISO.Atom;
-using PRINEVO.File.ISO.Box;
 using PRINEVO.Codecs;
 using PRINEVO.Codecs.Mpeg4;
 
@@ -19,11 +17,11 @@ namespace PRINEVO.File.ISO
             Uninitialized,
             ParsingMedia,
             Eof,
-            Error
+            Error, Scanning = Uninitialized, EndOfContainer = Eof
         }
         private const ulong MovieBoxPreserveSizePerHour = 2097152UL; // 2MB per hour
 
-        private List<Box.Box> boxes = new List<Box.Box>();
+        private List<Box> boxes = new List<Box>();
         private uint segmentSequenceNo = 1;
 
         private bool reading;
@@ -554,7 +552,7 @@ namespace PRINEVO.File.ISO
                     // reset subboxes
                     if (table.Subboxes.Count > 1)
                     {
-                        table.Subboxes = new List<Box.Box>();
+                        table.Subboxes = new List<Box>();
                         table.Subboxes.Add(sampleDescriptionBox);
                     }
                     
@@ -694,7 +692,7 @@ namespace PRINEVO.File.ISO
                     Log.Debug("Pre-allocated movie box space is not enough, switch to normal writing");
 
                     // preserved header space is insufficient
-                    spaceMoovPreserve.Size = movieBoxPreserveSize;
+                    spaceMoovPreserve.Size = (long)movieBoxPreserveSize;
                     spaceMoovPreserve.EncodeHeader(writer);
                     parameters.WriteMediaDataLast = false;
 
@@ -769,7 +767,7 @@ namespace PRINEVO.File.ISO
                 tempStream.CopyTo(writer.BaseStream, temp);
 
                 // write mdat box
-                activeMediaDataBox.Size = (ulong)(mdatSize + 8);
+                activeMediaDataBox.Size = (long)(mdatSize + 8);
                 activeMediaDataBox.Encode(writer);
 
                 temp = (int)activeMediaDataBox.CacheStream.Position;
@@ -780,7 +778,7 @@ namespace PRINEVO.File.ISO
             // write moov/moof preserve space
             if (parameters.WriteMediaDataLast)
             {
-                spaceMoovPreserve.Size = movieBoxPreserveSize - movieBox.Size;
+                spaceMoovPreserve.Size = (long)movieBoxPreserveSize - movieBox.Size;
                 spaceMoovPreserve.EncodeHeader(writer);
                 if (!final)
                 {
@@ -849,7 +847,7 @@ namespace PRINEVO.File.ISO
                 {
                     lastBoxComplete = true;
 
-                    Box.Box box = null;
+                    Box box = null;
                     if (boxes.Count > 0 && !boxes[boxes.Count - 1].IsComplete) //continue parsing incomplete box (not enough bytes to be complete)
                     {
                         box = boxes[boxes.Count - 1];
@@ -857,7 +855,7 @@ namespace PRINEVO.File.ISO
                     }
                     else // parse new box
                     {
-                        box = Box.Box.Decode(Parameters, reader, long.MaxValue);
+                        box = Box.Decode(Parameters, reader, long.MaxValue);
                         if (box != null)
                         {
                             boxes.Add(box);
@@ -1093,7 +1091,7 @@ namespace PRINEVO.File.ISO
                         continue;
                 }
 
-                foreach (Box.Box box in track.Media.Info.SampleTable.Subboxes)
+                foreach (Box box in track.Media.Info.SampleTable.Subboxes)
                 {
                     switch (box.BoxType)
                     {
@@ -1881,7 +1879,7 @@ namespace PRINEVO.File.ISO
                     {
                         BoxType = BoxType.Free,
                         Parameters = parameters,
-                        Size = movieBoxPreserveSize - movieBox.Size
+                        Size = (long)movieBoxPreserveSize - movieBox.Size
                     };
 
                 boxes.Add(ftypBox);

@@ -31,7 +31,7 @@ namespace PRINEVO.File.ISO
                 ulong estimatedSize = base.EstimatedSize + (uint)(Version == 0 ? 2 : 4);
 
                 foreach (var child in Entries)
-                    estimatedSize += child.Size;
+                    estimatedSize += (ulong)child.Size;
 
                 return estimatedSize;
             }

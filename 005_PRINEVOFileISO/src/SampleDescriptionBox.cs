@@ -48,7 +48,7 @@ namespace PRINEVO.File.ISO
                 ulong size = base.EstimatedSize + 4 /* entry_count */;
                 foreach (var e in SampleEntries)
                 {
-                    size += e.Size;
+                    size += (ulong)e.Size;
                 }
                 return size;
             }

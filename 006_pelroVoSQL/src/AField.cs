@@ -49,7 +49,8 @@ namespace pelroVo.SQL
 		AlterTableStmt = 9,
 		DropTableStmt = 10,
 		DropIndexStmt = 11,
-		DropTableWithIdentityStmt = 12
+		DropTableWithIdentityStmt = 12,
+		Select = 0, SELECT = 0, select = 0, qrSQLSelect = 0, Insert = 2, Update = 3, qrSQLUpdate = 3
 	}
 	#endregion
 

@@ -640,7 +640,7 @@ namespace pelroVo.SQL
             }
             else if (Expr is DateTime)
                 return Eval(System.Convert.ToDateTime(Expr));
-            else if (Expr is double)
+            else if (Expr is double || Expr is float)
                 return Eval(System.Convert.ToDouble(Expr));
             else if (Expr is decimal)
                 return Eval(System.Convert.ToDouble(Expr));

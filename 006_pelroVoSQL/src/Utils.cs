@@ -556,6 +556,73 @@ namespace pelroVo.SQL
             Basics.Log_Helper.Info("Save_Record_Directory_Size ends",null);
         } // Save_Record_Directory_Size
 
+        public static void Save_Record_Duration(SQLiteConnection pConn, int pRecord_id, Action<string> pOnError)
+        {
+            try
+            {
+                Basics.Log_Helper.Info("Save_Record_Duration starts with parameter " + pRecord_id, null);
+
+                // source query on local database
+                SQLiteQuery xQry = new SQLiteQuery();
+                xQry.Init();
+                xQry.SQLType = QueryType.SelectStmt;
+                xQry.AddColumn("id");
+                xQry.AddColumn("local_path");
+                xQry.AddColumn("IFNULL(presentation_video_file, '')");
+                xQry.AddColumn("IFNULL(speaker_video_file, '')");
+                xQry.AddFromTable("records");
+                if (pRecord_id == -1)
+                    xQry.SQLWhere = "ifnull(video_length, -1) < 0";
+                else
+                    xQry.SQLWhere = "id = " + xQry.Eval(pRecord_id);
+
+                SQLiteCommand xCmd = pConn.CreateCommand();
+                xCmd.CommandText = xQry.SQLNative();
+
+                using (SQLiteDataReader xSrcReader = xCmd.ExecuteReader())
+                {
+                    SQLiteCommand xCmdUpd = pConn.CreateCommand();
+
+                    while (xSrcReader.Read() == true)
+                    {
+                        if (xSrcReader[1] == DBNull.Value) continue;
+
+                        // the screen video, else the webcam video
+                        string xVideo = xSrcReader.GetString(2).Length > 0 ? xSrcReader.GetString(2) : xSrcReader.GetString(3);
+                        xVideo = Path.Combine(xSrcReader.GetString(1), xVideo);
+                        try
+                        {
+                            TimeSpan xDuration = new NReco.VideoInfo.FFProbe().GetMediaInfo(xVideo).Duration;
+
+                            Basics.Log_Helper.Info("Video length of " + xVideo + " : " + xDuration.TotalSeconds + " s", null);
+
+                            xCmdUpd.CommandText = "UPDATE records SET video_length = @length WHERE id = @id";
+                            xCmdUpd.Parameters.Clear();
+                            xCmdUpd.Parameters.AddWithValue("@length", (long)Math.Round(xDuration.TotalSeconds));
+                            xCmdUpd.Parameters.AddWithValue("@id", xSrcReader.GetInt64(0));
+                            xCmdUpd.ExecuteNonQuery();
+                        }
+                        catch (Exception ex)
+                        {
+                            Basics.Log_Helper.Error("Get video length of : " + xVideo + " error : " + ex.Message, ex);
+                            pOnError?.Invoke("Get video length of : " + xVideo + " error : " + ex.Message);
+                        }
+                    } // while
+
+                    xCmdUpd.Dispose();
+                } // using xSrcReader
+
+                xCmd.Dispose();
+            }
+            catch (Exception ex)
+            {
+                Basics.Log_Helper.Error("Save_Record_Duration error : " + ex.Message, ex);
+                pOnError?.Invoke("Save_Record_Duration error : " + ex.Message);
+            }
+
+            Basics.Log_Helper.Info("Save_Record_Duration ends", null);
+        } // Save_Record_Duration
+
 
     } // Utils
 
