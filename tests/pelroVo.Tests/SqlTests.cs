@@ -14,7 +14,7 @@ namespace pelroVo.Tests
     // The program's database (pelroVo.SQL) on a real SQLite file in a temp folder.
     public class SqlTests : IDisposable
     {
-        readonly string mDir = Path.Combine(Path.GetTempPath(), "sqltests_" + Guid.NewGuid().ToString("N"));
+        readonly string mDir = Path.Combine(Path.GetTempPath(), "pelroVo Data " + Guid.NewGuid().ToString("N"));
         readonly DatabaseContext mCtx;
         readonly SQLiteConnection mConn;
 
