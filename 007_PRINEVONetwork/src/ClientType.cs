@@ -7,5 +7,6 @@ namespace PRINEVO.Network
         WebRtcClient,
         RtmpPublisher,
         FileWriter,
+        RtspPlayer,
     }
 }

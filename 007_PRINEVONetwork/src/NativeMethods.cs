@@ -10,6 +10,8 @@ namespace PRINEVO.Network
         
         [DllImport("kernel32.dll")]
         public static extern IntPtr LoadLibrary(string dllPath);
+        [DllImport("mfplat.dll")] public static extern int MFStartup(int version, int flags);
+        [DllImport("mfplat.dll")] public static extern int MFShutdown();
 
         [DllImport("PRINEVO.WebRTC.Native32.dll", EntryPoint = "Initialize", CallingConvention = CallingConvention.Cdecl)]
         static extern Result WebRtcInitialize32([In] Int32 expectedConnectionCount, [In][MarshalAs(UnmanagedType.LPWStr)] string iceServers);

@@ -990,7 +990,7 @@ namespace PRINEVO.Network
                 foreach (var file in Directory.GetFiles(sessionBufferFolder))
                 {
                     Log.DebugFormat("Deleting file {0}", file);
-                    File.Delete(file);
+                    System.IO.File.Delete(file);
                 }
                 Log.DebugFormat("Deleting folder {0}", sessionBufferFolder);
                 Directory.Delete(sessionBufferFolder);
@@ -1163,7 +1163,7 @@ namespace PRINEVO.Network
                         // Delete obsolete files.
                         while ((fileLastTimestamp.Count > 0) && (fileLastTimestamp.Values[0] < timestamp))
                         {
-                            File.Delete(fileLastTimestamp.Keys[0]);
+                            System.IO.File.Delete(fileLastTimestamp.Keys[0]);
                             fileLastTimestamp.RemoveAt(0);
                         }
                         break;

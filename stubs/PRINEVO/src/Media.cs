@@ -70,6 +70,20 @@ namespace PRINEVO.Media
 
     public interface IInteractiveMediaSource : IMediaSource { }
 
+    public interface IDecoder : IDisposable
+    {
+        bool IsUsable { get; }
+        MediaType OutputMediaType { get; }
+        void Write(PacketBuffer packet);
+        object Read();
+    }
+
+    // No decoder is here: nothing can be transcoded, so streams pass through as they are.
+    public static class DecoderFactory
+    {
+        public static IDecoder Create(MediaType input, MediaType output, object extra) => null;
+    }
+
     // Runs its sources into its sinks: Start starts them all, Stop stops them all.
     public class MediaSession
     {

@@ -24,4 +24,15 @@ namespace PRINEVO.MediaFoundation
         public void PushMedia(int streamIndex, PacketBuffer packet) { }
         public void Dispose() => Stop();
     }
+
+    // Media Foundation audio decoder; never usable here.
+    public class Decoder : IDisposable
+    {
+        public Decoder(MediaType input, object extra) { }
+        public bool IsUsable => false;
+        public MediaType OutputMediaType => null;
+        public void Write(PacketBuffer packet) { }
+        public PacketBuffer Read() => null;
+        public void Dispose() { }
+    }
 }
