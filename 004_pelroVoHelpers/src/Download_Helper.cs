@@ -78,6 +78,8 @@ namespace pelroVo.Helpers
             vResult.source_Presentation_File_Path = vParams.source_Presentation_File_Path;
             vResult.destination_Presentation_File_Path = vParams.destination_Presentation_File_Path;
 
+            try
+            {
             string vDownloadUrl = Get_Download_S3_Url(vParams.presentation_Id, vParams.source_Presentation_File_AWS_Key, vParams.JSON_Web_Token, 0);
             if ((vDownloadUrl is null) || vDownloadUrl.Equals(string.Empty))
             {
@@ -86,8 +88,6 @@ namespace pelroVo.Helpers
 
             Log_Helper.Info("S3 Object URL for file " + vParams.source_Presentation_File_Path + " :    " + vDownloadUrl);
 
-            try
-            {
                 Task vDownloadTask = Download_One_Presentation_File(vParams.presentation_Id, vDownloadUrl, vParams.destination_Presentation_File_Path);
                 if (vDownloadTask.Wait(new TimeSpan(1, 0, 0)))
                 {
@@ -102,7 +102,7 @@ namespace pelroVo.Helpers
             }
             catch (Exception vEx)
             {
-                if (vEx.InnerException.GetType() == typeof(TaskCanceledException))
+                if (vEx.InnerException?.GetType() == typeof(TaskCanceledException))
                 {
                     vResult.success = 0;
                     Log_Helper.Warn("Download of Presentation file for presentation " + vParams.presentation_Id + " aborted");

@@ -47,7 +47,7 @@ namespace pelroVo.Helpers
               handler.HttpSendProgress += (sender, e) =>
               {
                 Log_Helper.Console_Write_Line("Progression de l'envoi de la présentation: " + e.BytesTransferred.ToString() + "/" +e.TotalBytes.ToString());
-                OnUploadProgress?.Invoke(pPresentationId, -1, Strings.STEP_PRESENTATION_FILE, (int)((e.BytesTransferred * 1.0 / e.TotalBytes)*100));
+                OnUploadProgress?.Invoke(pPresentationId, pRecord_Id, Strings.STEP_PRESENTATION_FILE, (int)((e.BytesTransferred * 1.0 / e.TotalBytes)*100));
               };
               return await client.PostAsync(pS3Token.url, formData);
             }

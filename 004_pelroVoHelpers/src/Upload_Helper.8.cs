@@ -66,7 +66,7 @@ namespace pelroVo.Helpers
 
                 lRequest.webcam = lVideo;
 
-                if (((string)lRequest.presentation_file).Length > 0)
+                if (!((IDictionary<string, object>)lRequest).ContainsKey("presentation_file"))
                 {
                     lRequest.presentation_file = lVideoInfo_Json.presentation_File;
                 }
