@@ -8,7 +8,7 @@ using System.IO;
 namespace PRINEVO.Common
 {
     [Flags]
-    public enum PacketBufferFlag { None = 0, Header = 1, WallclockMode = 2 }
+    public enum PacketBufferFlag { Header = 1, WallclockMode = 2 }
 
     public class VersatileBuffer
     {

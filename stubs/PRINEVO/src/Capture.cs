@@ -59,8 +59,7 @@ namespace PRINEVO.Capture
     // Preview rendered into the window of the given handle.
     public class MFPreviewControl
     {
-        public MFPreviewControl(IntPtr windowHandle) { WindowHandle = windowHandle; }
-        public IntPtr WindowHandle { get; }
+        public MFPreviewControl(IntPtr windowHandle) { }
     }
 
     public class MFVideoCaptureSource : IMediaSource
@@ -131,8 +130,7 @@ namespace PRINEVO.Capture
     {
         public enum DeviceState { }
 
-        public WasapiMonitor(string deviceId, bool capture) { DeviceId = deviceId; }
-        public string DeviceId { get; }
+        public WasapiMonitor(string deviceId, bool capture) { }
         public event EventHandler<float> MeterUpdated;
         public event EventHandler<DeviceState> StateChanged;
         public void Start() { }

@@ -166,8 +166,6 @@ namespace PRINEVO.Crypto
     // Media payload encrypter handed to the RTMP session; the session stand-in sends nothing to encrypt.
     public class Encrypter
     {
-        public Encrypter(EncryptionType type, byte[] key) { Type = type; Key = key; }
-        public EncryptionType Type { get; }
-        public byte[] Key { get; }
+        public Encrypter(EncryptionType type, byte[] key) { }
     }
 }
