@@ -13,6 +13,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 
 namespace pelroVo.UI
@@ -37,6 +38,7 @@ namespace pelroVo.UI
         private bool mShould_Refresh_devices = false;
         private bool mUse_DirectShow = false;
         private bool mShowDateTime = false;
+        private bool mLogout = false;
 
         private int mRecording_Session_Number = 1;
         private int mNumDiapo = 1;
@@ -119,7 +121,8 @@ namespace pelroVo.UI
                 Utils.Insert_Or_Upadate_Presentation(lConnection, lPresentation);
             foreach (Speaker lSpeaker in mUser_Context.mSpeakers)
                 Utils.Insert_Or_Upadate_Speaker(lConnection, lSpeaker);
-            Ensure_Rooms_Exist();
+            // Crée les salles manquantes puis renomme les dossiers selon les identifiants de la base
+            Rename_Directories();
 
             var lDlg_Event = new UI_Event(ref mUser_Context, ref mDb_Context);
             if (lDlg_Event.ShowDialog() != true)
@@ -186,6 +189,7 @@ namespace pelroVo.UI
             tabSettings.Header = Strings.TAB_SETTINGS_TITLE;
             btn_Mode.Content = Strings.TAB_SPEAKER_MODE_TITLE;
             btn_Logout.Content = Strings.LOGOUT;
+            btn_Support.Content = Strings.SUPPORT;
 
             // Présentations
             txt_Loaded_Files.Text = Strings.LOADED_FILES;
@@ -249,7 +253,6 @@ namespace pelroVo.UI
             {
                 tc_Action.SelectedItem = tabSpeakerMode;
                 btn_Mode.Content = Strings.EXIT_SPEAKER_MODE;
-                Load_Speaker_Mode();
             }
         }
         #endregion
@@ -405,6 +408,85 @@ namespace pelroVo.UI
         {
             pgb_VU_Meter.Value = pValue;
             pgb_VU_Meter_Speaker.Value = pValue;
+        }
+        #endregion
+
+        #region Window
+        /// <summary>
+        /// Les SelectionChanged des listes et des combos remontent aussi jusqu'ici
+        /// </summary>
+        private void tc_Action_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.Source != tc_Action) return;
+            if (tc_Action.SelectedItem == tabSpeakerMode)
+                Load_Speaker_Mode();
+            else if (tc_Action.SelectedItem == tabUploads)
+                Refresh_Uploads();
+            else if (tc_Action.SelectedItem == tabSettings)
+                Start_Video_And_Audio_Preview(false);
+        }
+
+        private void btn_Support_Click(object sender, RoutedEventArgs e)
+        {
+            new UI_Support(ref mUser_Context, ref mDb_Context) { Owner = this }.ShowDialog();
+            // Le support a pu supprimer des versions ou remettre des téléchargements à zéro
+            Load_Presentations(false, false);
+            Refresh_Uploads();
+        }
+
+        /// <summary>
+        /// Déconnexion : la fenêtre se ferme et le programme repart sur la fenêtre de connexion
+        /// </summary>
+        private void btn_Logout_Click(object sender, RoutedEventArgs e)
+        {
+            mLogout = true;
+            Close();
+            mLogout = false; // fermeture annulée
+        }
+
+        private void Window_UI_Main_Closing(object sender, CancelEventArgs e)
+        {
+            if (IsLoaded && MessageBox.Show(Strings.CONFIRM_APP_CLOSE, Title, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                e.Cancel = true;
+                return;
+            }
+            Stop_Presentation_Recording();
+            mPresentation_Helper?.Close_PowerPoint_App();
+            mBgw_Refresh_Presentations?.CancelAsync();
+            mDownload_PPT?.Cancel_Current_Download();
+            mShowDateTime = false;
+            Stop_Capture();
+        }
+
+        private void Window_UI_Main_Closed(object sender, EventArgs e)
+        {
+            mDb_Context?.Dispose();
+            if (mLogout)
+            {
+                mUser_Context.Disconnect();
+                System.Diagnostics.Process.Start(Application.ResourceAssembly.Location, string.Join(" ", App.Args));
+            }
+        }
+
+        /// <summary>
+        /// Un périphérique branché ou retiré pendant un enregistrement n'est relu qu'à l'arrêt
+        /// </summary>
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(Device_Change_Hook);
+        }
+
+        private IntPtr Device_Change_Hook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            const int WM_DEVICECHANGE = 0x0219, DBT_DEVNODES_CHANGED = 0x0007;
+            if (msg == WM_DEVICECHANGE && wParam.ToInt32() == DBT_DEVNODES_CHANGED)
+            {
+                if (mRecording) mShould_Refresh_devices = true;
+                else btn_Refresh_Devices.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            }
+            return IntPtr.Zero;
         }
         #endregion
     }

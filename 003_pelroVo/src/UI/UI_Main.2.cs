@@ -205,8 +205,7 @@ namespace pelroVo.UI
             q.AddInnerJoin("events e", "e.event_id = p.event_id");
             q.AddInnerJoin("rooms r", "r.room_id = p.room_id");
             q.SQLWhere = "p.presentation_id = " + q.Eval(pPresentation_Id);
-            // A null selected room filters on "-1" instead of throwing.
-            q.SQLWhere = q.SQLWhere + " AND p.room_id = " + q.Eval(mUser_Context.mSelected_Room == null ? "-1" : mUser_Context.mSelected_Room._id);
+            q.SQLWhere = q.SQLWhere + " AND p.room_id = " + q.Eval(pRoom_Id) + " AND p.event_id = " + q.Eval(pEvent_Id);
             q.SQLWhere += " AND IFNULL(p.deleted, 0) = 0";
 
             q.AddOrder("createdAt");
@@ -671,7 +670,7 @@ namespace pelroVo.UI
             }
             else
             {
-                img_Webcam.Image = null;
+                img_Screen.Image = null;
             }
         }
         private void Stop_Microphone_Source()

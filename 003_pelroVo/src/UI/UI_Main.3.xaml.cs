@@ -35,8 +35,8 @@ namespace pelroVo.UI
             lQuery.Init();
             lQuery.SQLType = SQL.QueryType.SELECT;
             lQuery.AddColumn("count(*) nb_pres");
-            lQuery.AddColumn("sum(ifnull(recorded, 0)) nb_recorded");
-            lQuery.AddColumn("sum(ifnull(uploaded, 0)) nb_uploaded");
+            lQuery.AddColumn("ifnull(sum(ifnull(recorded, 0)), 0) nb_recorded");
+            lQuery.AddColumn("ifnull(sum(ifnull(uploaded, 0)), 0) nb_uploaded");
             lQuery.AddFromTable("presentations p");
             lQuery.SQLWhere = "p.event_id = " + lQuery.Eval(mUser_Context.mSelected_Event == null ? "" : mUser_Context.mSelected_Event._id);
             // Speaker mode 1 limits both the counts and the list to the current user's

@@ -84,7 +84,7 @@ namespace pelroVo.UI
                         // A row marked as cancelled is left unchanged only when both step and
                         // progress equal the stored values. Any other change switches it back to
                         // uploading and saves the progress.
-                        if ((dr.upload_Step != pUploadStep || dr.upload_Progress != pProgress) || !dr.uploaded.Equals(Strings.CANCEL))
+                        if ((dr.upload_Step != pUploadStep || dr.upload_Progress != pProgress) || !dr.uploaded.Equals(Strings.CANCELED))
                         {
                             dr.upload_Status = (int)Upload_Status.Uploading;
                             dr.upload_Step = pUploadStep;
@@ -178,7 +178,7 @@ namespace pelroVo.UI
                 ItemContainerGenerator container = lst_uploads.ItemContainerGenerator;
                 var lst_Pres = (List_Presentation)lst_uploads.Items[container.IndexFromContainer(myListBoxItem)];
                 // Cancelled rows ignore the button entirely, without any message.
-                if (lst_Pres.uploaded.Equals(Strings.CANCEL))
+                if (lst_Pres.uploaded.Equals(Strings.CANCELED))
                 {
                     return;
                 }
@@ -734,6 +734,7 @@ namespace pelroVo.UI
 
 
             mRecording = false;
+            mThumbnailsPath = null;
             UpdateUserInputsEnability(true);
 
             WindowState = WindowState.Normal;
@@ -808,7 +809,7 @@ namespace pelroVo.UI
             if (e.Error == null)
             {
                 var lCopyInfo = (CopyInfo)e.Result;
-                Save_Presentation_Local_File_Path(mUser_Context.mSelected_Presentation_Id, lCopyInfo.mFichierDestination);
+                Save_Presentation_Local_File_Path(lCopyInfo.mPresentation_Id, lCopyInfo.mFichierDestination);
                 try
                 {
                     var lst_list_presentation = lst_presentations.ItemsSource as List<List_Presentation>;

@@ -94,6 +94,9 @@ namespace pelroVo.UI {
             DependencyProperty.Register("next_Presentation_Image", typeof(string), typeof(UI_Main), new UIPropertyMetadata(string.Empty));
 
         private void btn_Cancel_PPT_Download_Click(object sender, RoutedEventArgs e) {
+            // Only the row being downloaded shows the cancel text
+            if (Strings.CANCEL.Equals((sender as Button)?.Content))
+                mDownload_PPT?.Cancel_Current_Download();
         }
     }
 }

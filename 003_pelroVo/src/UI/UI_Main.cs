@@ -231,10 +231,10 @@ namespace pelroVo.UI
                 vHTTP_Response = responseBody.Result;
 
                 dynamic result = JObject.Parse(vHTTP_Response);
-                // The response must hold presentations.data and speakers.data arrays. If either is
+                // The response must hold data.presentations and data.speakers arrays. If either is
                 // missing, an exception is thrown and logged, and no event is raised.
-                List<Presentation> vPresentations = ((JArray)result.presentations.data).ToObject<Presentation[]>().OfType<Presentation>().ToList();
-                List<Speaker> vSpeakers = ((JArray)result.speakers.data).ToObject<Speaker[]>().OfType<Speaker>().ToList();
+                List<Presentation> vPresentations = ((JArray)result.data.presentations).ToObject<Presentation[]>().OfType<Presentation>().ToList();
+                List<Speaker> vSpeakers = ((JArray)result.data.speakers).ToObject<Speaker[]>().OfType<Speaker>().ToList();
 
                 // Raise new presentations list event
                 OnRefreshPresentationsFromSiteTerminated?.Invoke(vPresentations, vSpeakers);
@@ -283,8 +283,8 @@ namespace pelroVo.UI
                     vHTTP_Response = responseBody.Result;
 
                     dynamic result = JObject.Parse(vHTTP_Response);
-                    List<Presentation> vPresentations = ((JArray)result.presentations.data).ToObject<Presentation[]>().OfType<Presentation>().ToList();
-                    List<pelroVo.Models.Speaker> vSpeakers = ((JArray)result.speakers.data).ToObject<Speaker[]>().OfType<Speaker>().ToList();
+                    List<Presentation> vPresentations = ((JArray)result.data.presentations).ToObject<Presentation[]>().OfType<Presentation>().ToList();
+                    List<pelroVo.Models.Speaker> vSpeakers = ((JArray)result.data.speakers).ToObject<Speaker[]>().OfType<Speaker>().ToList();
 
                     // Raise new presentations list event
                     OnRefreshPresentationsFromSiteTerminated?.Invoke(vPresentations, vSpeakers);

@@ -417,7 +417,7 @@ namespace pelroVo.UI
                         SQL.SQLType = QueryType.Insert;
                         SQL.AddColumn("id_records", rec.id);
                         SQL.AddColumn("support_session_id", mSupport_Session_Id);
-                        SQL.AddColumn("upload_step", SQL.Eval(rec.upload_Step));
+                        SQL.AddColumn("upload_step", rec.upload_Step);
                         SQL.AddColumn("upload_progress", 0);
                         SQL.IntoTable = "support";
                         SQLite_Cmd.CommandText = SQL.SQLNative();
@@ -445,7 +445,8 @@ namespace pelroVo.UI
             // Upload_List_OnUploadTerminated, which releases mUploading.
             return Task.Factory.StartNew(() =>
             {
-                Thread.CurrentThread.Name = "Support_Helper";
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = "Support_Helper";
                 try
                 {
                     mUpload.Upload(mUploadList, mSupport_Session_Id);
@@ -539,7 +540,7 @@ namespace pelroVo.UI
                             // Writes only when the progress value changed or the label is not
                             // CANCEL. Repeated identical progress on a cancelled record is
                             // ignored.
-                            if (rec.upload_Progress != pProgress || !rec.uploaded.Equals(Translation.Strings.CANCEL))
+                            if (rec.upload_Progress != pProgress || !rec.uploaded.Equals(Translation.Strings.CANCELED))
                             {
                                 rec.upload_Status = 1;
                                 rec.upload_Step = pUploadStep;
@@ -627,7 +628,7 @@ namespace pelroVo.UI
                 // Maps the row container back to its data item by index, because the clicked
                 // button sits inside the template and not the item itself.
                 List_Presentation pres = (List_Presentation)lst_Presentations.Items[indexOfListBoxItem];
-                if (pres.uploaded.Equals(Translation.Strings.CANCEL))
+                if (pres.uploaded.Equals(Translation.Strings.CANCELED))
                 {
                     return;
                 }
