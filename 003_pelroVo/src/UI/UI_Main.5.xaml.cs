@@ -447,6 +447,8 @@ namespace pelroVo.UI
 
             // Copy presentation file
             Save_Presentation_File_Locally(lRecordPath, mCurrent_Presentation_File);
+            // A file opened from the disk is not on the site: its upload starts with the slides file
+            Execute_Non_Query("UPDATE presentations SET ppt_should_be_uploaded = @p1 WHERE presentation_id = @p0", mUser_Context.mSelected_Presentation_Id, mIs_Local_File ? 1 : 0);
 
             // Preview capture is stopped first so the devices can be taken by the recording
             // sessions.
