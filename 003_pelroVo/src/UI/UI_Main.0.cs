@@ -339,10 +339,15 @@ namespace pelroVo.UI
         }
 
         /// <summary>
-        /// Garde aussi la version choisie ; une fois envoyée (pUploaded = 1) elle devient la version téléversée
+        /// Garde aussi la version choisie ; une fois envoyée (pUploaded = 1) elle devient la version téléversée.
+        /// Une étape donnée sous son libellé est enregistrée sous le code que relit Load_Uploads.
         /// </summary>
         private void Save_Presentation_Upload_Status(string pPresentation_Id, int pUploaded, string pUpload_Step, int pUpload_Progress, int pUpload_Status, int pSelected_Record_Id)
         {
+            if (pUpload_Step == Strings.STEP_VIDEO_1) pUpload_Step = "video_1";
+            else if (pUpload_Step == Strings.STEP_VIDEO_2) pUpload_Step = "video_2";
+            else if (pUpload_Step == Strings.STEP_THUMBNAILS) pUpload_Step = "thumbs";
+            else if (pUpload_Step == Strings.STEP_SYNCHRO) pUpload_Step = "timings";
             Execute_Non_Query("UPDATE presentations SET uploaded = @p1, upload_step = @p2, upload_progress = @p3, upload_status = @p4, selected_record = @p5, " +
                               "uploaded_version = CASE WHEN @p1 = 1 THEN @p5 ELSE uploaded_version END, " +
                               "uploaded_date = CASE WHEN @p1 = 1 THEN @p6 ELSE uploaded_date END " +
