@@ -822,7 +822,7 @@ namespace pelroVo.UI
                         var lIndex = lst_list_presentation.Find(listItem => listItem.presentation_Id == lCopyInfo.mPresentation_Id);
                         if (lIndex != null)
                         {
-                            lIndex.file_Status = "loaded";
+                            lIndex.file_Status = Strings.FILE_LOADED;
                         }
                     }
                 }
