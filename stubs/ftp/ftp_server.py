@@ -2,8 +2,8 @@
 # Stand-in for the support FTPS server that support/getSettings points Support_Helper to:
 # Debian's pyftpdlib with implicit TLS (FluentFTP's Implicit mode, port 990 when none is given),
 # a certificate for "localhost" signed by a local CA that is made trusted by Mono (cert-sync --user),
-# and the login from the backend stand-in's data file (support_ftp).
-# Usage: stubs/ftp/ftp_server.py [--root DIR] [--port N]   (port 990 needs root)
+# and the login from the backend stand-in's data file (support_ftp), the one it is started with.
+# Usage: stubs/ftp/ftp_server.py [--root DIR] [--port N] [--data FILE]   (port 990 needs root)
 import argparse, json, os, subprocess, sys
 
 from pyftpdlib.authorizers import DummyAuthorizer
@@ -42,12 +42,14 @@ class ImplicitTLSHandler(TLS_FTPHandler):
 
 
 def main():
-    with open(os.path.join(HERE, "..", "backend", "backend.data.json")) as f:
-        account = json.load(f)["support_ftp"]
     args = argparse.ArgumentParser()
     args.add_argument("--root", default=os.path.join(os.environ.get("TMPDIR", "/tmp"), "pelrovo-support-ftp"))
-    args.add_argument("--port", type=int, default=account["port"])
+    args.add_argument("--port", type=int)
+    args.add_argument("--data", default=os.path.join(HERE, "..", "backend", "backend.data.json"))
     a = args.parse_args()
+    with open(a.data) as f:
+        account = json.load(f)["support_ftp"]
+    a.port = a.port or account["port"]
     os.makedirs(a.root, exist_ok=True)
 
     authorizer = DummyAuthorizer()

@@ -288,6 +288,9 @@ namespace pelroVo.Tests
             var vRecord = Stand_Ins.New_Record(0, "talk-energy", true);
             int vId = (int)Utils.Insert_Or_Update_Record(vConn, vRecord);
             object Scalar(string pSql) { using (var c = vConn.CreateCommand()) { c.CommandText = pSql; return c.ExecuteScalar(); } }
+            // the talk list (Load_Presentations) reads createdAt back as the talk's day and time
+            string vCreated = (string)Scalar("select cast(createdAt as text) from presentations where presentation_id = 'talk-opening'");
+            Assert.Equal("13/05/2025 09:00", UI_Helper.Get_Date_As_String(vCreated, "FR", false) + " " + UI_Helper.Get_Time_As_String(vCreated, "FR", false));
             var vSupport = new Support_Helper(ref vUser, ref vDb);
 
             Assert.Equal(7.0, vSupport.Delete_Record(vId)); // 3 media files, 2 thumbnails, timings, preview page
