@@ -149,7 +149,8 @@ namespace pelroVo.Helpers
                     {
                         DeviceName = Strings.SCREEN + " " + (lPosition + 1),
                         DeviceOptionIndex = lPosition,
-                        DevicePath = tmpScreen.DeviceName
+                        DevicePath = tmpScreen.DeviceName,
+                        IsPrimary = tmpScreen.Primary
                     });
 
                 lPosition++;

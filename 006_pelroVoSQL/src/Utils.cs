@@ -495,10 +495,11 @@ namespace pelroVo.SQL
                 if (pRecord_id == -1)
                     xQry.SQLWhere = "ifnull(directory_size, -1) < 0";
                 else
-                    xQry.SQLWhere = "id = " + xQry.Eval(pRecord_id);
+                    xQry.SQLWhere = "id = @id";
 
                 SQLiteCommand xCmd = pConn.CreateCommand();
                 xCmd.CommandText = xQry.SQLNative();
+                xCmd.Parameters.AddWithValue("@id", pRecord_id);
 
                 using (SQLiteDataReader xSrcReader = xCmd.ExecuteReader())
                 {
@@ -574,10 +575,11 @@ namespace pelroVo.SQL
                 if (pRecord_id == -1)
                     xQry.SQLWhere = "ifnull(video_length, -1) < 0";
                 else
-                    xQry.SQLWhere = "id = " + xQry.Eval(pRecord_id);
+                    xQry.SQLWhere = "id = @id";
 
                 SQLiteCommand xCmd = pConn.CreateCommand();
                 xCmd.CommandText = xQry.SQLNative();
+                xCmd.Parameters.AddWithValue("@id", pRecord_id);
 
                 using (SQLiteDataReader xSrcReader = xCmd.ExecuteReader())
                 {

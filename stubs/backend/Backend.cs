@@ -32,8 +32,7 @@ namespace pelroVo.StubBackend
         public readonly ConcurrentDictionary<string, byte[]> Storage = new ConcurrentDictionary<string, byte[]>();
         /// <summary>Videos received by the video host, by id.</summary>
         public readonly ConcurrentDictionary<string, Video> Videos = new ConcurrentDictionary<string, Video>();
-        /// <summary>Status changes and video infos received, in order: (presentation id, status) and (presentation id, body).</summary>
-        public readonly List<KeyValuePair<string, string>> Status_Changes = new List<KeyValuePair<string, string>>();
+        /// <summary>Video infos received: (presentation id, body).</summary>
         public readonly Dictionary<string, JObject> Video_Infos = new Dictionary<string, JObject>();
 
         public string Api_Url => mBase + "api/";
@@ -195,7 +194,6 @@ namespace pelroVo.StubBackend
                 case "PATCH changeStatusUpdate":
                     if (string.IsNullOrEmpty((string)json["status"])) return Error(400, "status missing");
                     lock (mData) talk["status"] = json["status"];
-                    lock (Status_Changes) Status_Changes.Add(new KeyValuePair<string, string>(id, (string)json["status"]));
                     return Ok(200, talk);
             }
             return Error(404, "Not found");

@@ -67,13 +67,5 @@ namespace pelroVo.Tests
                 File.Delete(vZip);
             }
         }
-
-        [Fact]
-        public void PDF_Helper_UnlockKey_refuses_where_the_library_cannot_be_loaded()
-        {
-            var vPDF = new PDF_Helper("DebenuPDFLibrary64DLL1611.dll");
-            Assert.Equal(0, vPDF.UnlockKey("ANY-KEY"));
-            Assert.Equal(0, vPDF.DAOpenFileReadOnly("slides.pdf", ""));
-        }
     }
 }

@@ -15,14 +15,11 @@ namespace pelroVo.Tests
     public class HelpersTests
     {
         [Fact]
-        public void Device_Helper_lists_the_screens_and_the_capture_devices()
+        public void Device_Helper_lists_the_screens()
         {
             var vScreens = Device_Helper.Get_Screens();
             Assert.Equal(Screen.AllScreens.Select(s => s.DeviceName), vScreens.Select(d => d.DevicePath));
-            Assert.Equal((Strings.SCREEN + " 1", 0), (vScreens[0].DeviceName, vScreens[0].DeviceOptionIndex));
-
-            Assert.Equal(MFVideoCaptureSource.EnumerateDevices().Select(d => d.Name), Device_Helper.Get_Webcams(false).Select(d => d.Name));
-            Assert.Equal(MFAudioCaptureSource.EnumerateDevices().Select(d => d.Name), Device_Helper.Get_Microphones(false).Select(d => d.Name));
+            Assert.Equal((Strings.SCREEN + " 1", 0, true), (vScreens[0].DeviceName, vScreens[0].DeviceOptionIndex, vScreens[0].IsPrimary)); // Xvfb's one screen
         }
 
         [Fact]

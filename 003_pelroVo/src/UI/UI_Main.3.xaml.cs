@@ -89,6 +89,7 @@ namespace pelroVo.UI
             lQuery.AddColumn("IFNULL(r.video_length, -1)");
             lQuery.AddColumn("IFNULL(p.uploaded_version, -1)");
             lQuery.AddColumn("IFNULL(p.upload_status, 0)");
+            lQuery.AddColumn("IFNULL(r.directory_size, 0)");
             lQuery.AddFromTable("presentations p");
             lQuery.AddInnerJoin("speakers s", "s.speaker_id = p.speaker_id");
             // The inner join with records hides any presentation that has no non-deleted record
@@ -261,6 +262,7 @@ namespace pelroVo.UI
                                             );
                         lRecord.timings_File = dr.GetString(22);
                         lRecord.video_length = dr.GetInt64(23);
+                        lRecord.directory_size = dr.GetInt64(26);
 
                         var lLVideoFilePath = "";
                         var rVideoFilePath = "";

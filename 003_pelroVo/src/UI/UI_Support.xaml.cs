@@ -538,7 +538,7 @@ namespace pelroVo.UI
                         {
                             Record rec = pres.records.First(x => x.id == pRecord_Id);
                             // Writes only when the progress value changed or the label is not
-                            // CANCEL. Repeated identical progress on a cancelled record is
+                            // CANCELED. Repeated identical progress on a cancelled record is
                             // ignored.
                             if (rec.upload_Progress != pProgress || !rec.uploaded.Equals(Translation.Strings.CANCELED))
                             {
