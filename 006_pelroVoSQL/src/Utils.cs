@@ -495,11 +495,10 @@ namespace pelroVo.SQL
                 if (pRecord_id == -1)
                     xQry.SQLWhere = "ifnull(directory_size, -1) < 0";
                 else
-                    xQry.SQLWhere = "id = @id";
+                    xQry.SQLWhere = "id = " + xQry.Eval(pRecord_id);
 
                 SQLiteCommand xCmd = pConn.CreateCommand();
                 xCmd.CommandText = xQry.SQLNative();
-                xCmd.Parameters.AddWithValue("@id", pRecord_id);
 
                 using (SQLiteDataReader xSrcReader = xCmd.ExecuteReader())
                 {
