@@ -44,7 +44,8 @@ namespace pelroVo.Basics
         }
         public static string Get_FilePath()
         {
-            XmlConfigurator.Configure(new System.IO.FileInfo("pelroVo.log.xml"));
+            if (!LogManager.GetRepository().Configured)
+                XmlConfigurator.Configure(new System.IO.FileInfo("pelroVo.log.xml"));
             ILoggerRepository tRepository = LogManager.GetRepository();
             foreach (var appender in tRepository.GetAppenders())
             {
@@ -76,7 +77,8 @@ namespace pelroVo.Basics
         }
         public static void LockFile()
         {
-            XmlConfigurator.Configure(new System.IO.FileInfo("pelroVo.log.xml"));
+            if (!LogManager.GetRepository().Configured)
+                XmlConfigurator.Configure(new System.IO.FileInfo("pelroVo.log.xml"));
             ILoggerRepository tRepository = LogManager.GetRepository();
             foreach (var appender in tRepository.GetAppenders())
             {
