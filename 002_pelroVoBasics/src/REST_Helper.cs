@@ -122,6 +122,11 @@ namespace pelroVo.Basics
                 Log_Helper.Warn("Patch_Message canceled", tce);
                 return null;
             }
+            catch (AggregateException ae)
+            {
+                Log_Helper.Error("Patch_Message error", ae);
+                return null;
+            }
         }
 
         public static HttpResponseMessage Get_Message(string pUri, string pBearerToken)
@@ -140,6 +145,7 @@ namespace pelroVo.Basics
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", pBearerToken);
 
             var response = client.GetAsync(pUri);
+            Task.WhenAny(response).Wait();
             if (response.IsFaulted)
             {
                 Log_Helper.Error("Get_Message error", response.Exception);
