@@ -277,7 +277,7 @@ namespace pelroVo.UI
                     if (!mesg.IsSuccessStatusCode)
                     {
                         Log_Helper.Info("Can't get presentations from site " + mesg.Content.ToString());
-                        return;
+                        continue;
                     }
                     var responseBody = mesg.Content.ReadAsStringAsync();
                     vHTTP_Response = responseBody.Result;
