@@ -943,6 +943,8 @@ namespace pelroVo.UI
                 Log_Helper.LockFile();
                 pelroVo.Basics.Log_Helper.Info(Translation.Strings.UNABLE_TO_CREATE_ZIP, ex);
                 Show_Message(Translation.Strings.UNABLE_TO_CREATE_ZIP, MessageBoxImage.Error);
+                this.Cursor = _cursor;
+                return;
             }
 
             pelroVo.Helpers.MailMessage eml = new pelroVo.Helpers.MailMessage();
