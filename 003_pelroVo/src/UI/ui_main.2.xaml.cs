@@ -234,7 +234,7 @@ namespace pelroVo.UI
           {
             txt_previous_presentation_name.Text = dr.GetString(2);
             txt_previous_presentation_speaker.Text = dr.GetString(4);
-            txt_previous_presentation_scheduled.Text = string.Format(Strings.SCHEDULED_AT, lScheduled.Substring(11, 5));
+            txt_previous_presentation_scheduled.Text = string.Format(Strings.SCHEDULED_AT, lScheduled.PadRight(16).Substring(11, 5));
 
             rgp_Previous_Presentation.Visibility = Visibility.Visible;
             rgp_Previous_Presentation.Tag = dr.GetString(8);
@@ -245,7 +245,7 @@ namespace pelroVo.UI
           {
             txt_next_presentation_name.Text = dr.GetString(2);
             txt_next_presentation_speaker.Text = dr.GetString(4);
-            txt_next_presentation_scheduled.Text = string.Format(Strings.SCHEDULED_AT, lScheduled.Substring(11, 5));
+            txt_next_presentation_scheduled.Text = string.Format(Strings.SCHEDULED_AT, lScheduled.PadRight(16).Substring(11, 5));
 
             rgp_Next_Presentation.Visibility = Visibility.Visible;
             rgp_Next_Presentation.Tag = dr.GetString(8);
