@@ -47,7 +47,7 @@ namespace pelroVo.Helpers
             foreach (Speaker speaker in p.speaker_List)
             {
                 Log_Helper.Debug("Download picture speaker " + speaker._id, null);
-                if (speaker.picture.Length > 0)
+                if (!string.IsNullOrEmpty(speaker.picture))
                 {
                     try
                     {
