@@ -90,6 +90,7 @@ namespace pelroVo.Helpers
                     tFTP_Info.password = get_data.data.password;
 
                     oFTP = new FtpClient(tFTP_Info.server, tFTP_Info.login, tFTP_Info.password);
+                    oFTP.Port = tFTP_Info.port;
                     oFTP.EncryptionMode = FtpEncryptionMode.Implicit;
                     oFTP.SslProtocols = SslProtocols.Tls12;
                     oFTP.UploadDataType = FtpDataType.Binary;
@@ -182,6 +183,8 @@ namespace pelroVo.Helpers
             catch (Exception pErr)
             {
                 Log_Helper.Error("UploadFile : " + pErr.Message);
+                oFTP.Disconnect();
+                throw;
             }
             oFTP.Disconnect();
         }
