@@ -171,6 +171,7 @@ namespace pelroVo.Helpers
                         if (!_http_Respons_Msg.IsSuccessStatusCode)
                         {
                             Log_Helper.Error("Upload_One_Thumbnail error : " + _http_Respons_Msg.ReasonPhrase);
+                            throw new HttpRequestException("Upload_One_Thumbnail error : " + (int) _http_Respons_Msg.StatusCode + " " + _http_Respons_Msg.ReasonPhrase);
                         }
                         else
                         {
