@@ -24,7 +24,7 @@ namespace PRINEVO.File.ISO
 
         public override ulong EstimatedSize
         {
-            get { return base.EstimatedSize + 6 + (ulong) (MethodDefinition.Count * 4); }
+            get { return base.EstimatedSize + 7 + (ulong) (MethodDefinition.Count * 4); }
         }
 
         public override bool Decode(EndianBinaryReader reader)
