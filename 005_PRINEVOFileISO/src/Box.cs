@@ -172,6 +172,11 @@ namespace PRINEVO.File.ISO
                         return null;
                     }
                     boxSize = reader.ReadUInt64();
+                    if (boxSize == 0)
+                    {
+                        // box extends to end of file
+                        boxSize = (ulong)reader.FileSize;
+                    }
                 }
 
                 if (reader.FilePosition + boxStartPosition + (long)boxSize > reader.FileSize)
