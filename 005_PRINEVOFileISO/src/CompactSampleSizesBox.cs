@@ -42,7 +42,7 @@ namespace PRINEVO.File.ISO
 		public override ulong EstimatedSize {
 			get {
 				return base.EstimatedSize
-					+ 11
+					+ 8
 					+ (FieldSize == 4 ? (SampleCount + 1) / 2 : (SampleCount * FieldSize / 8));
 			}
 		}
