@@ -64,9 +64,9 @@ namespace PRINEVO.File.ISO
                     // Unicode BE BOM (0xFEFF) + string end (0x00 0x00)
                     if (reader.Position != boxEnd)
                     {
-                        Notice = Encoding.Unicode.GetString(reader.ReadBytes((int) (boxEnd - reader.Position - 1)));
+                        Notice = Encoding.BigEndianUnicode.GetString(reader.ReadBytes((int) (boxEnd - reader.Position - 2)));
                         // assume there is only 0x0000 before boxEnd
-                        reader.Seek(1, System.IO.SeekOrigin.Current);
+                        reader.Seek(2, System.IO.SeekOrigin.Current);
                     }
                 }
                 else
