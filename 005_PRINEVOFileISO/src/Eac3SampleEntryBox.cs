@@ -106,7 +106,7 @@ namespace PRINEVO.File.ISO
 				return false;
 
 			Bitrate = (int)reader.ReadBits(13) * 1000;
-			int numIndepSubstreams = (int)reader.ReadBits(3);
+			int numIndepSubstreams = (int)reader.ReadBits(3) + 1;
 
 			for (int i = 0; i < numIndepSubstreams; i++)
 			{
@@ -142,7 +142,7 @@ namespace PRINEVO.File.ISO
 			base.Encode(writer);
 
 			writer.WriteBits(Bitrate/1000, 13);
-			writer.WriteBits(Substreams.Count, 3);
+			writer.WriteBits(Substreams.Count - 1, 3);
 
 			foreach (Substream ss in Substreams)
 			{
