@@ -53,8 +53,15 @@ namespace PRINEVO.File.ISO
                 return false;
             }
 
-            ExtendedLanguage = Encoding.UTF8.GetString(reader.ReadBytes((int)(blockEnd - reader.Position - 1)));
-            reader.Seek(1, SeekOrigin.Current); // null-terminated
+            if (blockEnd > reader.Position)
+            {
+                ExtendedLanguage = Encoding.UTF8.GetString(reader.ReadBytes((int)(blockEnd - reader.Position - 1)));
+                reader.Seek(1, SeekOrigin.Current); // null-terminated
+            }
+            else
+            {
+                ExtendedLanguage = string.Empty;
+            }
 
             IsComplete = true;
             return true;
