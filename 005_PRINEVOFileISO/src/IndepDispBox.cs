@@ -54,6 +54,20 @@ namespace PRINEVO.File.ISO
 			if (end > reader.Length)
 				return false;
 
+			int count = (int)(end - reader.Position);
+			IsLeading = new byte[count];
+			SampleDependsOn = new byte[count];
+			SampleIsDependedOn = new byte[count];
+			SampleHasRedundancy = new byte[count];
+			for (int i = 0; i < count; i++)
+			{
+				byte b = reader.ReadByte();
+				IsLeading [i] = (byte)((b >> 6) & 3);
+				SampleDependsOn [i] = (byte)((b >> 4) & 3);
+				SampleIsDependedOn [i] = (byte)((b >> 2) & 3);
+				SampleHasRedundancy [i] = (byte)(b & 3);
+			}
+
 			reader.Seek(end, System.IO.SeekOrigin.Begin);
 
 			IsComplete = true;
