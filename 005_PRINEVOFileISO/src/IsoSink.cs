@@ -671,7 +671,7 @@ namespace PRINEVO.File.ISO
 
         if (Error != null)
         {
-          Error(this, new Media.ErrorEventArgs { ErrorDescription = "Failed to re-start file writer", IsCritical = true });
+          raiseError("Failed to re-start file writer", true);
         }
       }
     }
