@@ -26,6 +26,7 @@ namespace PRINEVO.File.ISO
     
     ~IsoSource()
     {
+      refCount = 0;
       Dispose();
     }
 
@@ -106,7 +107,7 @@ namespace PRINEVO.File.ISO
     /// <summary>
     /// Checks whether the source supports pause or not
     /// </summary>
-    public bool CanPause { get { return !Loop; } }
+    public bool CanPause { get { return false; } }
 
     /// <summary>
     /// Duration of the media, e.g. file length
