@@ -181,7 +181,7 @@ namespace PRINEVO.File.ISO
             if(stream.LastOriginalDts >= sample.Dts)
             {
                 Log.WarnFormat("Track {0} DTS {1} non-monotonic timestamp, last timestamp {2}", trackId, sample.Dts, stream.LastOriginalDts);
-                dts += 1;
+                dts = stream.LastOriginalDts + 1;
             }
 
             if (Parameters.BaseTimestamp == long.MinValue)
@@ -341,6 +341,7 @@ namespace PRINEVO.File.ISO
                         this.findNextWriteStream(0);
                         if (this.activeStream == null || this.activeStream.TrackId != trackId)
                         {
+                            sample.Release();
                             break;
                         }
                     }
@@ -676,7 +677,7 @@ namespace PRINEVO.File.ISO
                         }
                         this.activeStream.UpdateFrame(position, dtsToFill, ptsToFill, false, 0);
                         this.prefillInfoIndex += 1;
-                        if (this.prefillInfo[this.prefillInfoIndex].StreamId != this.activeStream.TrackId)
+                        if (this.prefillInfoIndex >= this.prefillInfo.Length || this.prefillInfo[this.prefillInfoIndex].StreamId != this.activeStream.TrackId)
                         {
                             long keyToInsert = sample.Dts;
                             while (this.activeStream.Samples.ContainsKey(keyToInsert))
