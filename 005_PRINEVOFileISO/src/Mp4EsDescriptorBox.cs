@@ -36,7 +36,7 @@ namespace PRINEVO.File.ISO
 
         public override ulong EstimatedSize
         {
-            get { return base.EstimatedSize + 6u + (string.IsNullOrEmpty(Url) ? 0u : 1u + (uint)Encoding.UTF8.GetByteCount(Url)) + 19u + (uint)CodecPrivateData.Length + 3u + (uint)(5 * Languages.Count); }
+            get { return base.EstimatedSize + 6u + (string.IsNullOrEmpty(Url) ? 0u : 1u + (uint)Encoding.UTF8.GetByteCount(Url)) + 19u + (uint)(CodecPrivateData?.Length ?? 0) + 3u + (uint)(5 * Languages.Count); }
         }
 
         public override bool Decode(EndianBinaryReader reader)
@@ -165,7 +165,7 @@ namespace PRINEVO.File.ISO
             }
 
             writer.Write((byte)0x4); // DecoderConfigDescrTag
-            len = 16 + CodecPrivateData.Length;
+            len = 16 + (CodecPrivateData?.Length ?? 0);
             b = (byte)(0x80 | ((len & 0x3F80) >> 7));
             b2 = (byte)(len & 0x7F);
             writer.Write(b);
@@ -182,12 +182,12 @@ namespace PRINEVO.File.ISO
             writer.Write(AvgBitrate);
 
             writer.Write((byte)0x5); // DecoderSpecificInfoTag
-            len = CodecPrivateData.Length;
+            len = CodecPrivateData?.Length ?? 0;
             b = (byte)(0x80 | ((len & 0x3F80) >> 7));
             b2 = (byte)(len & 0x7F);
             writer.Write(b);
             writer.Write(b2);
-            writer.Write(CodecPrivateData);
+            writer.Write(CodecPrivateData ?? new byte[0]);
 
             writer.Write((byte)0x6); // SLConfigDescrTag
             writer.Write((byte)0x1); // length
