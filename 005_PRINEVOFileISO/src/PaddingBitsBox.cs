@@ -22,7 +22,7 @@ namespace PRINEVO.File.ISO
 			get {
 				return base.EstimatedSize
 					+ (ulong)sizeof(UInt32)
-					+ (ulong)SampleCount;
+					+ ((ulong)SampleCount + 1) / 2;
 			}
 		}
 		#endregion
