@@ -39,6 +39,9 @@ namespace PRINEVO.File.ISO
 		/// </summary>
 		public ulong Offset { get; set; }
 
+		// Offsets of the entries after the first one, kept so the table is re-encoded whole
+		private ulong[] extraOffsets = new ulong[0];
+
 		/// <summary>
 		/// Gets an estimated size of the sample auxiliary information box.
 		/// </summary>
@@ -47,9 +50,9 @@ namespace PRINEVO.File.ISO
 			get
 			{
 				// Flag bit 0 adds 8 bytes for type and parameter, then 4 for the count, then an
-				// offset of 4 bytes at version 0 or 8 otherwise. Flags 1 at version 1 gives base +
-				// 20.
-				return base.EstimatedSize + (ulong)(((Flags & 1u) != 0 ? (4 + 4) : 0) + 4) + (ulong)(Version == 0 ? 4 : 8);
+				// offset of 4 bytes at version 0 or 8 otherwise per entry. Flags 1 at version 1 with
+				// one entry gives base + 20.
+				return base.EstimatedSize + (ulong)(((Flags & 1u) != 0 ? (4 + 4) : 0) + 4) + (ulong)(Version == 0 ? 4 : 8) * (ulong)(1 + extraOffsets.Length);
 			}
 		}
 
@@ -90,6 +93,9 @@ namespace PRINEVO.File.ISO
 				Offset = reader.ReadUInt32();
 			else
 				Offset = reader.ReadUInt64();
+			extraOffsets = new ulong[EntryCount > 1 ? EntryCount - 1 : 0];
+			for (int i = 0; i < extraOffsets.Length; i++)
+				extraOffsets[i] = Version == 0 ? reader.ReadUInt32() : reader.ReadUInt64();
 
 			IsComplete = true;
 			return true;
@@ -117,6 +123,13 @@ namespace PRINEVO.File.ISO
 				writer.Write((uint)Offset);
 			else
 				writer.Write(Offset);
+			foreach (ulong extraOffset in extraOffsets)
+			{
+				if (Version == 0)
+					writer.Write((uint)extraOffset);
+				else
+					writer.Write(extraOffset);
+			}
 		}
 	}
 }
