@@ -206,6 +206,7 @@ namespace PRINEVO.File.ISO
             LastChunkOffset = 0;
             LastCleanPointIndex = 0;
             MaxSampleSize = 0;
+            Eos = false;
             while (LastDts < timestamp && !Eos)
             {
                 MoveNext();
@@ -455,7 +456,7 @@ namespace PRINEVO.File.ISO
                 {
                     updatedCleanPoints = new uint[cleanPoints.Length];
                 }
-                for (; cleanPoints[lastCleanPointOffset] <= LastUpdatedSampleIndex; ++lastCleanPointOffset)
+                for (; lastCleanPointOffset <= LastCleanPointIndex && cleanPoints[lastCleanPointOffset] <= LastUpdatedSampleIndex; ++lastCleanPointOffset)
                     ;
                 if (isKeyframe)
                 {
