@@ -120,7 +120,7 @@ namespace PRINEVO.File.ISO
                 SamplePtsCount = new uint[SampleCount];
             }
 
-            for (var i = 0; i < SampleCount; i++)
+            for (var i = 0u; i < SampleCount; i++)
             {
                 if ((Flags & FlagSampleDurationPresent) != 0)
                 {
