@@ -24,13 +24,13 @@ namespace pelroVo.SQL
                 switch (Field.DataType)
                 {
                     case DataType.DateType:
-                        AddColumn(Field.Name, Eval(DateTime.Parse(Field.Value.ToString())));
+                        AddColumnWithoutEval(Field.Name, Eval(DateTime.Parse(Field.Value.ToString())));
                         break;
                     case DataType.FloatType:
-                        AddColumn(Field.Name, Eval(double.Parse(Field.Value.ToString())));
+                        AddColumnWithoutEval(Field.Name, Eval(double.Parse(Field.Value.ToString())));
                         break;
                     case DataType.LongType:
-                        AddColumn(Field.Name, Eval(int.Parse(Field.Value.ToString())));
+                        AddColumnWithoutEval(Field.Name, Eval(int.Parse(Field.Value.ToString())));
                         break;
                     default:
                         AddColumn(Field.Name, (object)Field.Value.ToString());
@@ -258,7 +258,7 @@ namespace pelroVo.SQL
 
                 //eliminer la constraint not null sur le champ identity
                 if (SQLItem.Expression.ToString().IndexOf("identity") > -1)
-                    strExpression = SQLItem.Expression.ToString().Replace("null", "");
+                    strExpression = SQLItem.Expression.ToString().Replace("not null", "").Replace("null", "");
                 else
                     strExpression = SQLItem.Expression.ToString();
 
@@ -325,6 +325,7 @@ namespace pelroVo.SQL
             {
                 case ConvType.DataChar:
                     return "convert(char(" + Precision + ")," + Expr + ")";
+                case ConvType.DataString:
                 case ConvType.DataVarChar:
                     return "convert(varchar(" + Precision + ")," + Expr + ")";
             }
@@ -1409,7 +1410,7 @@ namespace pelroVo.SQL
             if (mQIntoLocal)
                 strTable = TempTablePrefix + strTable;
 
-            SQLStmt = "UPDATE " + strAlias + " SET ";
+            SQLStmt = "UPDATE " + strTable + " SET ";
 
             for (int i = 0; i <= Columns.Count - 1; i++)
             {
