@@ -776,6 +776,16 @@ namespace PRINEVO.Network
             }
             try
             {
+                if (pushingTask != null && !pushingTaskRunning)
+                {
+                    // Pushing task was stopped and will not finalize; wait for it to finish.
+                    while (!pushingTaskFinished)
+                    {
+                        Task.Delay(1).Wait();
+                    }
+                    pushingTask = null;
+                }
+
                 if (pushingTask == null)
                 {
                     Finalized?.Invoke(this);
@@ -1086,6 +1096,7 @@ namespace PRINEVO.Network
 
                     bufferingQueue.Add(sample.Dts, fileItem);
                     sample.WriteTo(bufferFile);
+                    bufferFile.Flush();
 
                     // Update file timestamp.
                     if (sample.Dts > fileLastTimestamp[bufferFile.Name])
@@ -1152,7 +1163,7 @@ namespace PRINEVO.Network
 
                     // Read one sample from a file.
                     case BufferingType.Disk:
-                        using (var stream = new FileStream(item.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        using (var stream = new FileStream(item.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
                             stream.Position = item.Offset;
 
@@ -1171,7 +1182,7 @@ namespace PRINEVO.Network
 
                 while (!Monitor.TryEnter(this))
                 {
-                    if (disposed)
+                    if (disposed || !pushingTaskRunning)
                     {
                         if (sample != null)
                         {
