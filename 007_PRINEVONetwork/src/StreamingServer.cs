@@ -250,6 +250,13 @@ namespace PRINEVO.Network
           rtmpServer = null;
         }
 
+        // stop RTSP server
+        if (rtspServer != null)
+        {
+          rtspServer.Stop();
+          rtspServer = null;
+        }
+
         // stop WebRTC server
         if (webRtcServer != null)
         {
@@ -1325,7 +1332,7 @@ namespace PRINEVO.Network
 
       if (dashServer != null)
       {
-        dashServer.NotifyPublishingPointCreated(publishingPoint.PublishingPath);
+        dashServer.NotifyPublishingPointDeleted(publishingPoint.PublishingPath);
       }
 
       Guid sourceId = publishingPoint.Source.UniqueId;

@@ -18,6 +18,7 @@ namespace PRINEVO.RTSP
         public event Action<object, INetworkSource> PublisherConnected;
         public event Action<object, INetworkSink> ClientConnected;
         public void Start(int port, int tlsPort, string certificateThumbprint) { }
+        public void Stop() { }
     }
 
     public class RtspClientSource : INetworkSource
