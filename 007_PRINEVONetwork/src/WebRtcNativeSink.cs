@@ -461,7 +461,7 @@ namespace PRINEVO.Network
                         // Copy data
                         Marshal.Copy(packet2.Buffer, 0, dataPointer, Math.Min(packet2.ActualSize, dataMaxSize));
 
-                        NativeMethods.WebRtcPushMedia(webRtcSession, stream.OutputIndex, dataStreamIndex, packet2.ActualSize, packet2.Dts, packet2.Pts, packet2.KeyFrame);
+                        NativeMethods.WebRtcPushMedia(webRtcSession, stream.OutputIndex, dataStreamIndex, Math.Min(packet2.ActualSize, dataMaxSize), packet2.Dts, packet2.Pts, packet2.KeyFrame);
                     }
 
                     packet2.Release();
