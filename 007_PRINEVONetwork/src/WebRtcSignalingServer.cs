@@ -314,7 +314,7 @@ namespace PRINEVO.Network
                         pars[namePar[0]] = namePar.Length >= 2 ? namePar[1] : String.Empty;
                     }
                 }
-                var path = context.Request.Url.LocalPath.ToLower().Substring(httpServerPath.Length);
+                var path = context.Request.Url.LocalPath.ToLower().Substring(httpServerPath.TrimEnd('/').Length);
 
                 switch (path)
                 {
