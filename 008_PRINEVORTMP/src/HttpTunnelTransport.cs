@@ -437,6 +437,7 @@ namespace PRINEVO.RTMP
 				return;
 			}
 			List<PacketBuffer> packets = new List<PacketBuffer>();
+			bool contextStored = false;
 			try
 			{
 				long contentLength = context.Request.ContentLength;
@@ -500,6 +501,7 @@ namespace PRINEVO.RTMP
 						httpContext.Release();
 					}
 					httpContext = context;
+					contextStored = true;
 				}
 				finally
 				{
@@ -510,6 +512,16 @@ namespace PRINEVO.RTMP
 			catch (Exception ex)
 			{
 				Log.ErrorFormat(UniqueId, "Receive exception: {0}", ex.ToString());
+				if (!contextStored)
+				{
+					try
+					{
+						context.Release();
+					}
+					catch
+					{
+					}
+				}
 				Task.Run(delegate
 				{
 					onDisconnected();
@@ -541,7 +553,7 @@ namespace PRINEVO.RTMP
 				}
 				while (sendReceiveTask != null && !sendReceiveTaskFinished)
 				{
-					Task.Delay(10).Wait();
+					Monitor.Wait(this, 10);
 				}
 				if (remoteEndPoint != null)
 				{
@@ -859,15 +871,12 @@ namespace PRINEVO.RTMP
 			catch (Exception ex)
 			{
 				Log.ErrorFormat(UniqueId, "Receive exception: {0}", ex.ToString());
-				if (initialRequest)
+				sendReceiveTaskFinished = true;
+				Task.Run(delegate
 				{
-					sendReceiveTaskFinished = true;
-					Task.Run(delegate
-					{
-						onDisconnected();
-					});
-					return;
-				}
+					onDisconnected();
+				});
+				return;
 			}
 			finally
 			{
