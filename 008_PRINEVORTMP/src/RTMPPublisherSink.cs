@@ -657,6 +657,13 @@ namespace PRINEVO.RTMP
                             sessionState = session.State;
                             lastError = session.SocketError;
 
+                            // The error of a session whose disconnect was requested here has
+                            // already been handled, so it is not handled again.
+                            if (internalDisonnection && sessionState == RtmpSessionState.Error)
+                            {
+                                sessionState = RtmpSessionState.Uninitialized;
+                            }
+
                             if (sessionState == RtmpSessionState.Active)
                             {
                                 // A session reaching Active resets the count, so three errors must
@@ -772,7 +779,27 @@ namespace PRINEVO.RTMP
 
                                     if (connectionEndPoint == null)
                                     {
-                                        restart();
+                                        bool locked = true;
+                                        while (!sem.WaitOne(0))
+                                        {
+                                            if (!running)
+                                            {
+                                                locked = false;
+                                                break;
+                                            }
+                                            Task.Delay(10).Wait();
+                                        }
+                                        if (locked)
+                                        {
+                                            try
+                                            {
+                                                restart();
+                                            }
+                                            finally
+                                            {
+                                                sem.Release();
+                                            }
+                                        }
                                     }
                                 }
                                 break;
@@ -850,6 +877,7 @@ namespace PRINEVO.RTMP
                 }
             }
 
+            bool uriParsed = false;
             try
             {
                 string targetUri = null;
@@ -871,6 +899,7 @@ namespace PRINEVO.RTMP
                 }
 
                 serverUri = new RtmpUri(targetUri);
+                uriParsed = true;
                 if (serverUri.ParEncryptionKey != null)
                 {
                     encrypter = new Encrypter(EncryptionType.AES128, serverUri.ParEncryptionKey);
@@ -917,6 +946,13 @@ namespace PRINEVO.RTMP
             catch (Exception x)
             {
                 Log.ErrorFormat(UniqueId, "Failed to create RTMP client: {0}", x.ToString());
+                connectingInProgress = false;
+                lastDisconnected = DateTime.Now;
+                if (!uriParsed)
+                {
+                    raiseStreamingError("RTMP URI is not set or invalid", true);
+                    State = MediaState.Failed;
+                }
             }
         }
 
