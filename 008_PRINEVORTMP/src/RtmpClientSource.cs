@@ -460,7 +460,7 @@ namespace PRINEVO.RTMP
     {
       Log.DebugFormat(this.UniqueId, "RTMP client {0} started, {1}", this.serverUri, RtmpGlobal.LibraryName);
 
-      while (this.state != MediaState.Failed && this.state != MediaState.Closing && !this.stoppingStreaming)
+      while ((this.state != MediaState.Failed || this.disconnected != DateTime.MinValue) && this.state != MediaState.Closing && !this.stoppingStreaming)
       {
         RtmpSessionState sessionState = RtmpSessionState.Uninitialized;
         RtmpError errorCode = RtmpError.NoError;
