@@ -202,8 +202,8 @@ namespace PRINEVO.DASH
 					if (releaseHttpServer)
 					{
 						httpServer.Stop();
+						httpServer = null;
 					}
-					httpServer = null;
 				}
 		 		while (httpRequests.Count > 0)
 				{
@@ -346,7 +346,7 @@ namespace PRINEVO.DASH
 				int index = String.IsNullOrEmpty(path) ? -1 : path.IndexOf('/', 1);
 				if (index >= 0)
 				{
-					clientId = path.Substring(0, index);
+					clientId = path.Substring(0, index).TrimStart('/');
 					publishingPoint = path.Substring(index + 1);
 				}
 				else
@@ -381,6 +381,7 @@ namespace PRINEVO.DASH
 									DashClientSink client = null;
 									if (context2.Clients.TryGetValue(clientId, out client))
 									{
+										client.LastActivity = DateTime.Now;
 										if (!client.EndPoint.Address.Equals(context.Request.RemoteEndPoint.Address))
 										{
 											removeClient(context2, client, ExtendedSocketError.RemoteError, false);
@@ -587,6 +588,8 @@ namespace PRINEVO.DASH
 							{
 								removeClient(context, client, ExtendedSocketError.RemoteError, false);
 							}
+							activePublishingPoints.Remove(notification.Item1);
+							context.ServerSink.Stop();
 							Log.DebugFormat("Deleted publishing point {0}, server sink {1}", notification.Item1, context.ServerSink.UniqueId);
 						}
 					}
