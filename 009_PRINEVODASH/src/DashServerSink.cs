@@ -204,7 +204,7 @@ namespace PRINEVO.DASH
 
                 stopping = false;
                 streams = new SortedList<int, StreamDescriptor>();
-                sink.Uri = "D:\\Temp\\AV\\dash.mp4";
+                sink.Uri = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dash_" + UniqueId.ToString("N") + ".mp4");
                 sink.Open();
 
                 State = MediaState.Started;
