@@ -211,6 +211,7 @@ namespace pelroVo.Models
                 this.mPresentations.Clear();
                 this.mSpeakers.Clear();
                 this.mEvents.Clear();
+                return;
             }
             var responseContent = response.Content.ReadAsStringAsync();
             dynamic jsonResult = JObject.Parse(responseContent.Result);
@@ -246,6 +247,7 @@ namespace pelroVo.Models
                 this.mPresentations.Clear();
                 this.mSpeakers.Clear();
                 this.mEvents.Clear();
+                return;
             }
             var responseContent = response.Content.ReadAsStringAsync();
             dynamic jsonResult = JObject.Parse(responseContent.Result);
@@ -257,6 +259,7 @@ namespace pelroVo.Models
                 this.mPresentations.Clear();
                 this.mSpeakers.Clear();
                 this.mEvents.Clear();
+                return;
             }
             responseContent = response.Content.ReadAsStringAsync();
             jsonResult = JObject.Parse(responseContent.Result);
