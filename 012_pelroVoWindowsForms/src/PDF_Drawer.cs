@@ -42,7 +42,18 @@ namespace pelroVo.WindowsForms
 
                 // Add any initialization after the InitializeComponent() call.
                 MouseWheel += OnMouseWheel;
+                Disposed += PDF_Drawer_Disposed;
             }
+        }
+
+        private void PDF_Drawer_Disposed(object sender, EventArgs e)
+        {
+            if (mFile_Handle != 0)
+                mPDF.DACloseFile(mFile_Handle);
+            mImage?.Dispose();
+            mImage = null;
+            mPDF?.ReleaseLibrary();
+            mPDF = null;
         }
 
         private void OnMouseWheel(object sender, MouseEventArgs e)
@@ -53,24 +64,24 @@ namespace pelroVo.WindowsForms
             }
             else if (vScrollBar1.Visible)
             {
-                if (e.Delta < 0 && vScrollBar1.Value > 0)
+                if (e.Delta > 0 && vScrollBar1.Value > 0)
                 {
-                    vScrollBar1.Value = Math.Max(vScrollBar1.Value + vScrollBar1.SmallChange * e.Delta, vScrollBar1.Minimum);
+                    vScrollBar1.Value = Math.Max(vScrollBar1.Value - vScrollBar1.SmallChange * e.Delta, vScrollBar1.Minimum);
                 }
-                else if (e.Delta > 0 && vScrollBar1.Value < vScrollBar1.Maximum)
+                else if (e.Delta < 0 && vScrollBar1.Value < vScrollBar1.Maximum)
                 {
-                    vScrollBar1.Value = Math.Min(vScrollBar1.Value + vScrollBar1.SmallChange * e.Delta, vScrollBar1.Maximum);
+                    vScrollBar1.Value = Math.Min(vScrollBar1.Value - vScrollBar1.SmallChange * e.Delta, vScrollBar1.Maximum);
                 }
             }
             else if (hScrollBar1.Visible)
             {
-                if (e.Delta < 0 && hScrollBar1.Value > 0)
+                if (e.Delta > 0 && hScrollBar1.Value > 0)
                 {
-                    hScrollBar1.Value = Math.Max(hScrollBar1.Value + hScrollBar1.SmallChange * e.Delta, hScrollBar1.Minimum);
+                    hScrollBar1.Value = Math.Max(hScrollBar1.Value - hScrollBar1.SmallChange * e.Delta, hScrollBar1.Minimum);
                 }
-                else if (e.Delta > 0 && hScrollBar1.Value < hScrollBar1.Maximum)
+                else if (e.Delta < 0 && hScrollBar1.Value < hScrollBar1.Maximum)
                 {
-                    hScrollBar1.Value = Math.Min(hScrollBar1.Value + hScrollBar1.SmallChange * e.Delta, hScrollBar1.Maximum);
+                    hScrollBar1.Value = Math.Min(hScrollBar1.Value - hScrollBar1.SmallChange * e.Delta, hScrollBar1.Maximum);
                 }
             }
         }
@@ -84,6 +95,8 @@ namespace pelroVo.WindowsForms
 
         public bool Open_File(string pFilename)
         {
+            if (mFile_Handle != 0)
+                mPDF.DACloseFile(mFile_Handle);
             mFile_Handle = mPDF.DAOpenFileReadOnly(pFilename, "");
             if (mFile_Handle == 0)
                 return false;
@@ -288,7 +301,7 @@ namespace pelroVo.WindowsForms
             //Calcul de la largeur de la découpe
             vSource_Rect.Width = mImage.Width;
             //Calcul de la largeur de la découpe
-            if ((mZoom > 100) && (vCanvas_Width < mPreview_Width))
+            if (vCanvas_Width < mPreview_Width)
                 vSource_Rect.Width = (int)((vCanvas_Width * 1d / mPreview_Width) * mImage.Width);
 
             //Calcul de la position initiale de la découpe en Y
