@@ -1,9 +1,9 @@
 #!/usr/bin/python3
 # Stand-in for the support FTPS server that support/getSettings points Support_Helper to:
-# Debian's pyftpdlib with implicit TLS (FluentFTP's Implicit mode, port 990 when none is given),
+# Debian's pyftpdlib with implicit TLS (FluentFTP's Implicit mode) on the port that the data file gives,
 # a certificate for "localhost" signed by a local CA that is made trusted by Mono (cert-sync --user),
 # and the login from the backend stand-in's data file (support_ftp), the one it is started with.
-# Usage: stubs/ftp/ftp_server.py [--root DIR] [--port N] [--data FILE]   (port 990 needs root)
+# Usage: stubs/ftp/ftp_server.py [--root DIR] [--port N] [--data FILE]   (a port below 1024 needs root)
 import argparse, json, os, subprocess, sys
 
 from pyftpdlib.authorizers import DummyAuthorizer

@@ -30,6 +30,7 @@ namespace pelroVo.Tests
             Log_Helper.Set_FilePath(vLog);
             Log_Helper.Info("not yet active");
             Log_Helper.Activate(true);
+            Log_Helper.LockFile(); // as the support window does when the log archive fails
             Log_Helper.Info("recording started");
             Log_Helper.Activate(false);
 

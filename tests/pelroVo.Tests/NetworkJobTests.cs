@@ -162,7 +162,8 @@ namespace pelroVo.Tests
             var vHelper = new Avatar_Helper();
             vHelper.OnDownloadFinished += (id, bitmap, stream) => { vAvatars[id + " " + bitmap.Width + "x" + bitmap.Height] = stream.ToArray(); vDone.Signal(); };
 
-            vHelper.Download_Avatars(vUser.mSpeakers, vUser.mJSON_Web_Token, 0);
+            // a speaker without a picture comes first
+            vHelper.Download_Avatars(vUser.mSpeakers.Prepend(new Speaker { _id = "spk-none" }).ToList(), vUser.mJSON_Web_Token, 0);
 
             Assert.True(vDone.Wait(30000), "avatars missing: got " + string.Join(", ", vAvatars.Keys));
             Assert.Equal(Stand_Ins.Backend.Storage["avatars/alice.png"], vAvatars["spk-alice 4x4"]);
@@ -235,7 +236,7 @@ namespace pelroVo.Tests
             mFtp.ErrorDataReceived += (s, e) => { };
             mFtp.BeginErrorReadLine();
             string vReady = mFtp.StandardOutput.ReadLine();
-            if (vReady == null || !vReady.StartsWith("ready")) throw new Exception("the FTPS stand-in did not start (port 990 needs root and a free port)");
+            if (vReady == null || !vReady.StartsWith("ready")) throw new Exception("the FTPS stand-in did not start (its port must be free)");
         }
 
         public void Dispose()
