@@ -74,7 +74,7 @@ namespace pelroVo
         {
             // Speaker mode (1) shows every event unfiltered. Any other mode limits the list to
             // events with talks in the selected room.
-            if (mUser_Context.mSpeakerMode != 1)
+            if (mUser_Context.mSpeakerMode != (Int32)UI.User_Actor.Speaker)
             {
                 List<String> l_Events_Ids = new List<string>();
                 List<Models.Event> l_Sorted_Events = new List<Models.Event>();

@@ -166,7 +166,7 @@ namespace pelroVo.UI
       // This filter is appended inside the CTE, before its order by. In speaker mode rang
       // therefore counts only this speaker's talks, so the previous and next slots are that
       // speaker's neighbouring talks.
-      if (mUser_Context.mSpeakerMode == 1 && mUser_Context.mUser_Id != null) lSQL += " AND s.speaker_id = " + SQLiteQuery.Eval(mUser_Context.mUser_Id);
+      if (mUser_Context.mSpeakerMode == (Int32)User_Actor.Speaker && mUser_Context.mUser_Id != null) lSQL += " AND s.speaker_id = " + SQLiteQuery.Eval(mUser_Context.mUser_Id);
 
       // pos is -1 when the selected rang equals rang+1, which marks the previous talk. It is 0 for
       // the selected talk itself and 1 for the next one.

@@ -41,7 +41,7 @@ namespace pelroVo.UI
             lQuery.SQLWhere = "p.event_id = " + lQuery.Eval(mUser_Context.mSelected_Event == null ? "" : mUser_Context.mSelected_Event._id);
             // Speaker mode 1 limits both the counts and the list to the current user's
             // presentations.
-            if (mUser_Context.mSpeakerMode == 1 && mUser_Context.mUser_Id != null) 
+            if (mUser_Context.mSpeakerMode == (Int32)User_Actor.Speaker && mUser_Context.mUser_Id != null) 
                 lQuery.SQLWhere += " AND p.speaker_id = " + lQuery.Eval(mUser_Context.mUser_Id);
             lCommand.CommandText = lQuery.SQLNative();
             var dr = lCommand.ExecuteReader();
@@ -96,7 +96,7 @@ namespace pelroVo.UI
             // from the list, though the counts above still include it.
             lQuery.AddInnerJoin("records r", "r.room_id = p.room_id AND r.event_id = p.event_id AND r.presentation_id = p.presentation_id AND IFNULL(r.deleted, 0) = 0");
             lQuery.SQLWhere = "p.event_id = " + lQuery.Eval(mUser_Context.mSelected_Event == null ? "" : mUser_Context.mSelected_Event._id) + " AND IFNULL(p.deleted, 0) = 0";
-            if (mUser_Context.mSpeakerMode == 1 && mUser_Context.mUser_Id != null) lQuery.SQLWhere += " AND s.speaker_id = " + lQuery.Eval(mUser_Context.mUser_Id);
+            if (mUser_Context.mSpeakerMode == (Int32)User_Actor.Speaker && mUser_Context.mUser_Id != null) lQuery.SQLWhere += " AND s.speaker_id = " + lQuery.Eval(mUser_Context.mUser_Id);
             // Rows must arrive grouped by presentation for the id-change test in the loop to work.
             // Within each presentation, records come newest first, so records[0] is the most
             // recent record.

@@ -175,7 +175,7 @@ namespace pelroVo.UI
                 SQL.SQLWhere += " AND p.event_id = " + SQL.Eval(mUser_Context.mSelected_Event == null ? "" : mUser_Context.mSelected_Event._id) + " ";
 
             // In speaker mode 1, only the logged-in user's own talks are listed.
-            if (mUser_Context.mSpeakerMode == 1 && mUser_Context.mUser_Id != null)
+            if (mUser_Context.mSpeakerMode == (Int32)User_Actor.Speaker && mUser_Context.mUser_Id != null)
                 SQL.SQLWhere += " AND s.speaker_id = " + SQL.Eval(mUser_Context.mUser_Id);
 
             SQL.AddOrder("p.createdAt");
