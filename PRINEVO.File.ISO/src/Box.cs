@@ -151,12 +151,7 @@ namespace PRINEVO.File.ISO
                 // common box sizeextended type is none
                 Guid extendedType = Guid.Empty;
                 // Check the size for 64-bit
-                if (boxSize == 0)
-                {
-                    // box extends to end of file
-                    boxSize = (ulong)reader.FileSize;
-                }
-                else if (boxSize == 1)
+                if (boxSize == 1)
                 {
                     if (reader.Length - reader.Position < 8)
                     {
@@ -172,11 +167,11 @@ namespace PRINEVO.File.ISO
                         return null;
                     }
                     boxSize = reader.ReadUInt64();
-                    if (boxSize == 0)
-                    {
-                        // box extends to end of file
-                        boxSize = (ulong)reader.FileSize;
-                    }
+                }
+                if (boxSize == 0)
+                {
+                    // box extends to end of file
+                    boxSize = (ulong)reader.FileSize;
                 }
 
                 if (reader.FilePosition + boxStartPosition + (long)boxSize > reader.FileSize)

@@ -669,10 +669,7 @@ namespace PRINEVO.File.ISO
         Common.Log.DebugFormat("Unexpected exception {0}", ex.ToString());
         state = Media.MediaState.Error;
 
-        if (Error != null)
-        {
-          raiseError("Failed to re-start file writer", true);
-        }
+        raiseError("Failed to re-start file writer", true);
       }
     }
 
