@@ -81,10 +81,9 @@ namespace pelroVo.UI
                         dr = lst_up.FirstOrDefault(p => p.presentation_Id == pPresentationId && p.selected_Record_Id == pRecord_Id);
                     if (dr != null)
                     {
-                        // A row marked as cancelled is left unchanged only when both step and
-                        // progress equal the stored values. Any other change switches it back to
-                        // uploading and saves the progress.
-                        if ((dr.upload_Step != pUploadStep || dr.upload_Progress != pProgress) || !dr.uploaded.Equals(Strings.CANCELED))
+                        // A row marked as cancelled is left unchanged. Any other row takes a
+                        // changed step or progress, switches to uploading and saves the progress.
+                        if ((dr.upload_Step != pUploadStep || dr.upload_Progress != pProgress) && !dr.uploaded.Equals(Strings.CANCELED))
                         {
                             dr.upload_Status = (int)Upload_Status.Uploading;
                             dr.upload_Step = pUploadStep;
@@ -345,7 +344,7 @@ namespace pelroVo.UI
                 Thread.CurrentThread.CurrentCulture = new CultureInfo(mUser_Context.Language);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(mUser_Context.Language);
             }
-            if (!IsVisible)
+            if (!Dispatcher.Invoke(() => IsVisible))
             {
 
                 // Calls from another thread are marshalled through the dispatcher. In that branch
@@ -356,7 +355,7 @@ namespace pelroVo.UI
                     {
                         formInstance.Stop_Record();
                     }), mDlg_Record);
-                    if (!mDlg_Record.IsVisible && !IsVisible)
+                    if (Dispatcher.Invoke(() => !mDlg_Record.IsVisible && !IsVisible))
                         Dispatcher.Invoke(new Action<UI_Record>(delegate (UI_Record formInstance)
                         {
                             formInstance.Show();
@@ -628,10 +627,10 @@ namespace pelroVo.UI
                 PRINEVO.Media.IMediaSink screenSink = new PRINEVO.MediaFoundation.FileSink() { Uri = Path.Combine(lRecordPath, Screen_File_Name) };
                 mScreen_Session = new PRINEVO.Media.MediaSession();
                 mScreen_Session.AddSource(mScreen_Source);
-                // The microphone goes into the screen file only while mWebcam_Source is null.
+                // The microphone goes into the screen file only when no webcam is recorded.
                 // Otherwise it has already been added to the webcam session, and the screen file
                 // has no audio track.
-                if (mWebcam_Source == null && mMicrophone_Source != null) // fusion audio et video dans un seul fichier mp4
+                if (Speaker_Video_File.Equals("") && mMicrophone_Source != null) // fusion audio et video dans un seul fichier mp4
                     mScreen_Session.AddSource(mMicrophone_Source);
                 mScreen_Session.AddSink(screenSink);
                 mScreen_Session.Error += Screen_Session_Error;
