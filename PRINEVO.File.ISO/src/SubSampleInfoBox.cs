@@ -17,11 +17,11 @@ namespace PRINEVO.File.ISO
 
         public uint[][] SubSampleSize { get; set; }
 
-        public byte[] SubSamplePriority { get; set; }
+        public byte[][] SubSamplePriority { get; set; }
 
-        public byte[] Discardable { get; set; }
+        public byte[][] Discardable { get; set; }
 
-        public uint[] CodecSpecificParameters { get; set; }
+        public uint[][] CodecSpecificParameters { get; set; }
 
         public override ulong EstimatedSize
         {
@@ -64,9 +64,9 @@ namespace PRINEVO.File.ISO
             SampleDelta = new uint[EntryCount];
             SubSampleCount = new ushort[EntryCount];
             SubSampleSize = new uint[EntryCount][];
-            SubSamplePriority = new byte[EntryCount];
-            Discardable = new byte[EntryCount];
-            CodecSpecificParameters = new uint[EntryCount];
+            SubSamplePriority = new byte[EntryCount][];
+            Discardable = new byte[EntryCount][];
+            CodecSpecificParameters = new uint[EntryCount][];
 
             for (int i = 0; i < EntryCount; ++i)
             {
@@ -74,6 +74,9 @@ namespace PRINEVO.File.ISO
                 ushort subSampleCount = reader.ReadUInt16();
                 SubSampleCount[i] = subSampleCount;
                 SubSampleSize[i] = new uint[subSampleCount];
+                SubSamplePriority[i] = new byte[subSampleCount];
+                Discardable[i] = new byte[subSampleCount];
+                CodecSpecificParameters[i] = new uint[subSampleCount];
 
                 if (subSampleCount > 0)
                 {
@@ -88,9 +91,9 @@ namespace PRINEVO.File.ISO
                             SubSampleSize[i][j] = reader.ReadUInt16();
                         }
 
-                        SubSamplePriority[i] = reader.ReadByte();
-                        Discardable[i] = reader.ReadByte();
-                        CodecSpecificParameters[i] = reader.ReadUInt32();
+                        SubSamplePriority[i][j] = reader.ReadByte();
+                        Discardable[i][j] = reader.ReadByte();
+                        CodecSpecificParameters[i][j] = reader.ReadUInt32();
                     }
                 }
             }
@@ -123,9 +126,9 @@ namespace PRINEVO.File.ISO
                             writer.Write((ushort)SubSampleSize[i][j]);
                         }
 
-                        writer.Write(SubSamplePriority[i]);
-                        writer.Write(Discardable[i]);
-                        writer.Write(CodecSpecificParameters[i]);
+                        writer.Write(SubSamplePriority[i][j]);
+                        writer.Write(Discardable[i][j]);
+                        writer.Write(CodecSpecificParameters[i][j]);
                     }
                 }
             }
