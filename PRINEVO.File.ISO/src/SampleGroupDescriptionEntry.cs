@@ -11,6 +11,11 @@ namespace PRINEVO.File.ISO
     public UInt32 GroupingType { get; set; }
 
     /// <summary>
+    /// Entry bytes kept as read, for a grouping type with no defined format
+    /// </summary>
+    public Byte[] Data { get; set; }
+
+    /// <summary>
     /// Decode the sample group description entry
     /// </summary>
     /// <param name="groupingType">Sample grouping type</param>
@@ -20,11 +25,10 @@ namespace PRINEVO.File.ISO
     /// <returns>SampleGroupDescriptionEntry object</returns>
     public static SampleGroupDescriptionEntry Decode(UInt32 groupingType, ParsingParameters parameters, Common.EndianBinaryReader reader, Int64 endPosition = Int64.MaxValue)
     {
-      Common.Log.DebugFormat("No sample group description formats are defined, seeking to the end of entry...");
+      Common.Log.DebugFormat("No sample group description formats are defined, keeping the entry's bytes...");
 
-      //  EXCEPTION: no sample group description type is defined, skip it
-      reader.Seek(endPosition, System.IO.SeekOrigin.Begin);
-      return null;
+      //  EXCEPTION: no sample group description type is defined, keep its bytes to write back
+      return new UnknownEntry { GroupingType = groupingType, Data = reader.ReadBytes((int)(endPosition - reader.Position)) };
     }
 
     /// <summary>
@@ -32,6 +36,12 @@ namespace PRINEVO.File.ISO
     /// </summary>
     /// <param name="writer">Binary writer</param>
     public virtual void Encode(Common.EndianBinaryWriter writer)
+    {
+      if (Data != null)
+        writer.Write(Data);
+    }
+
+    private class UnknownEntry : SampleGroupDescriptionEntry
     {
     }
   }
