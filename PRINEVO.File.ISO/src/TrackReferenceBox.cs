@@ -28,7 +28,8 @@ namespace PRINEVO.File.ISO
             if (msg > reader.Length)
                 return false;
 
-            reader.Seek (msg, SeekOrigin.Begin);
+            if (!ReadSubboxes(reader, msg))
+                return false;
             IsComplete = true;
             return true;
         }
