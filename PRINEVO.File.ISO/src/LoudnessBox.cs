@@ -29,6 +29,16 @@ namespace PRINEVO.File.ISO
         public Box TrackLoudness { get; set; }
         public Box AlbumLoudness { get; set; }
 
+        public override ulong EstimatedSize
+        {
+            get
+            {
+                return base.EstimatedSize
+                       + (ulong) (TrackLoudness == null ? 0 : TrackLoudness.Size)
+                       + (ulong) (AlbumLoudness == null ? 0 : AlbumLoudness.Size);
+            }
+        }
+
         public override bool Decode(EndianBinaryReader reader)
         {
             if (!headerFinished)
@@ -54,6 +64,14 @@ namespace PRINEVO.File.ISO
 
             IsComplete = true;
             return true;
+        }
+
+        public override void Encode(EndianBinaryWriter writer)
+        {
+            base.Encode(writer);
+
+            TrackLoudness?.Encode(writer);
+            AlbumLoudness?.Encode(writer);
         }
     }
 }
