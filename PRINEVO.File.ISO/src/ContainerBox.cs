@@ -54,12 +54,11 @@ namespace PRINEVO.File.ISO
 
         public override void UpdateSize()
         {
-            size = base.EstimatedSize;
             foreach (var box in Subboxes)
             {
                 box.UpdateSize();
-                size += (ulong)box.Size;
             }
+            size = EstimatedSize;
             sizeInitialized = true;
         }
 
