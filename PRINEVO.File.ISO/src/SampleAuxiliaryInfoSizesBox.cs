@@ -39,9 +39,9 @@ namespace PRINEVO.File.ISO
 		public uint SampleCount { get; set; }
 
 		/// <summary>
-		/// Indicates the byte size of the auxiliary information for that sample (_unsigned int(8)_).
+		/// Indicates the byte size of the auxiliary information for each sample (_unsigned int(8)_).
 		/// </summary>
-		public byte SampleInfoSize { get; set; }
+		public byte[] SampleInfoSize { get; set; }
 
 		/// <summary>
 		/// Gets an estimated size of the sample auxiliary information box.
@@ -51,8 +51,8 @@ namespace PRINEVO.File.ISO
 			get
 			{
 				// Flag bit 0 adds 8 bytes, then 1 for the default size and 4 for the count, plus 1
-				// only when the default is 0. Flags 0 with default 0 gives base + 6.
-				return base.EstimatedSize + (ulong)((Flags & 1u) != 0 ? (4 + 4) : 0) + 1 + 4 + (ulong)(DefaultSampleInfoSize == 0 ? 1 : 0);
+				// per sample only when the default is 0. Flags 0 with default 0 gives base + 5 + count.
+				return base.EstimatedSize + (ulong)((Flags & 1u) != 0 ? (4 + 4) : 0) + 1 + 4 + (ulong)(DefaultSampleInfoSize == 0 ? SampleCount : 0);
 			}
 		}
 
@@ -91,9 +91,9 @@ namespace PRINEVO.File.ISO
 			// Sample count
 			SampleCount = reader.ReadUInt32();
 
-			// Sample info size (followed in the stream if the default sample info size is 0)
+			// Sample info sizes (followed in the stream if the default sample info size is 0)
 			if (DefaultSampleInfoSize == 0)
-				SampleInfoSize = reader.ReadByte();
+				SampleInfoSize = reader.ReadBytes((int)SampleCount);
 
 			// A non-zero default leaves SampleInfoSize at its earlier value, since no per-sample
 			// size is read.
@@ -115,7 +115,7 @@ namespace PRINEVO.File.ISO
 				writer.Write(AuxInfoTypeParameter);
 			}
 			// The default size precedes the count. A zero default is what makes the trailing
-			// per-sample size appear, here and in Decode.
+			// per-sample sizes appear, here and in Decode.
 			writer.Write(DefaultSampleInfoSize);
 			writer.Write(SampleCount);
 			if (DefaultSampleInfoSize == 0)
